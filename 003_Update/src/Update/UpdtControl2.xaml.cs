@@ -1,0 +1,311 @@
+using JComm.Setup.Shared;
+using JComm.Shared.Services;
+using JComm.Shared.Services.Interfaces;
+using JComm.Shared.Services.Log;
+using JComm.Setup.Shared.Properties;
+using JComm.Shared.Utilities;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.AccessControl;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using Update.Helper;
+using Fennotra.WebserverSetup.Shared.Services;
+
+namespace Update
+{
+    public partial class UpdtControl2 : UserControl
+    {
+        private MainWindow _mw;
+
+        private IWindowServiceHelper _windowServiceHelper;
+        private IHostCmdExecuter _hostCmdExecuter;
+        private IHostingSystem _hostingSystem;
+        private IFileOperation _fileOperation;
+        private IDirectoryFileAccessService _directoryFileAccessService;
+        private WebServerConfigurator _webServerConfigurator;
+        private IHostApplicationService _hostApplicationService;
+        private readonly ISerializer _serializer;
+        private IHostZipService _hostZipService;
+        private ILog _log;
+        private IUserAccountService _userAccountService;
+
+        public UpdtControl2()
+        {
+            _serializer = SerializerFactory.Create();
+            InitializeComponent();
+        }
+
+        public void Init(MainWindow mw)
+        {
+            _mw = mw;
+            _log = _mw.Log;
+            _userAccountService = new UserAccountService(_log);
+            _hostCmdExecuter = new HostCmdExecuter(_log);
+            _windowServiceHelper = new WindowServiceHelper(_log, _hostCmdExecuter);
+            _hostingSystem = new HostingSystem();
+            _fileOperation = new FileOperation();
+            _directoryFileAccessService = new DirectoryFileAccessService(_hostingSystem, _log);
+            _webServerConfigurator = new WebServerConfigurator(_hostCmdExecuter, _log);
+            _hostZipService = new HostZipService(_hostingSystem, _log, _hostCmdExecuter);
+            _hostApplicationService = new HostApplicationService(_log, _hostingSystem, _directoryFileAccessService, _fileOperation, _serializer, _hostCmdExecuter);
+        }
+
+        private void UninstallWinService(string exeFile)
+        {
+            _log.Write("Starting uninstall Win Service: " + exeFile);
+            try
+            {
+                RunCmd(exeFile, "uninstall", _mw.AppDir, () => MovePrBar());
+            }
+            catch (Exception ex)
+            {
+                var _innerEx = ex.InnerException != null ? ex.InnerException.Message : "";
+                _log.Write("Error Uninstall " + Settings.Default.JCOMMServiceName + " WinService  : " + ex.Message + " Inner Exeption: " + _innerEx + ex.Message);
+            }
+        }
+
+
+
+
+        public bool PerformUpdate(IEnumerable<string> updateList)
+        {
+            uc2PrBar.Value = 0;
+            MovePrBar();
+            bool ret = true;
+            bool isJcomm = false;
+
+            _log.Write("***************************************\n\n\n");
+            _log.Write("Update started.");
+            
+            var jcommExePath = _hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe");
+            if (updateList.Any())
+            {
+                _windowServiceHelper.IsServiceStop(Settings.Default.JCOMMServiceName);
+
+                if (updateList.Any(t => t.Contains("JCOMM")))
+                {
+                    var filteredLocalRepoList = _mw.LocalRepoList.FirstOrDefault(t => t.Contains("Version:"));
+                    var filteredServerRepoList = _mw.ServerRepoList.FirstOrDefault(t => t.Contains("Version:"));
+                    filteredLocalRepoList = string.IsNullOrEmpty(filteredLocalRepoList) ? "Unknown" : filteredLocalRepoList;
+                    filteredServerRepoList = string.IsNullOrEmpty(filteredServerRepoList) ? "Undefined" : filteredServerRepoList;
+                    isJcomm = true;
+                    _log.Write(string.Format("Updating from '{0}' to '{1}'.", filteredLocalRepoList, filteredServerRepoList));
+                }
+
+                Win32APIDllWrapper.SetDllDirectory(_mw.AppDir);
+
+                uc2PrBar.Maximum = 52;
+                MovePrBar(); //1
+
+                var localTempDir = _mw.TmpDir;
+                _hostingSystem.CreateDirectory(_mw.TmpDir);
+
+                _directoryFileAccessService.GrantDirAccess(_mw.AppDir, FileSystemRights.ReadAndExecute);
+
+                // #9548
+                _directoryFileAccessService.GrantDirAccess(Path.GetDirectoryName(_log.LogFileName), FileSystemRights.FullControl);
+
+                try
+                {
+                    DeleteDirectory(localTempDir);
+
+                    _mw._repo.DownloadAllRepoFiles(localTempDir, VariableName.AppRepos, updateList); //2
+
+                    _hostZipService.ExtractFiles(localTempDir, _mw.AppDir, () => MovePrBar(), () => MovePrBar());             //3, 4
+
+                    _hostingSystem.GetFiles(localTempDir, "Fennotra.CommunicationService.Service.exe", System.IO.SearchOption.AllDirectories)
+                        .ToList()
+                        .ForEach(c => _webServerConfigurator.UpdateConfig(c, _mw.SrvData));
+
+                    if (_fileOperation.FileExists(jcommExePath))
+                    {
+                        RunCmd(jcommExePath, "stop", null, null);
+                    }
+
+                    System.Threading.Thread.Sleep(3000);
+
+                    var exceptionData = string.Empty;
+                    try
+                    {
+                        ret = _hostApplicationService.MovePackagesFromTempToApplicationFolder(
+                            localTempDir,
+                            _mw.AppDir,
+                            () => MovePrBar(),
+                            out exceptionData,
+                            false);
+
+                        if (isJcomm && ret && _windowServiceHelper.IsServiceInstalled(Settings.Default.JCOMMServiceName) && _fileOperation.FileExists(jcommExePath))
+                        {
+                            UninstallWinService(jcommExePath);
+                        }
+                    }
+
+                    catch (Exception)
+                    {
+                        for (int i = 0; i < _mw.ServerRepoList.Length; i++)
+                        {
+                            var filename = System.IO.Path.GetFileName(exceptionData);
+                            if (_mw.ServerRepoList[i].StartsWith(filename + ".jz|"))
+                            {
+                                _mw.ServerRepoList[i] = "";
+                            }
+                            else if (_mw.ServerRepoList[i].StartsWith("Version:"))
+                            {
+                                _mw.ServerRepoList[i] = "Version: corrupted.";
+                            }
+                        }
+                    }
+
+                }
+                catch (Exception ex)
+                {
+                    if (ex.Message != null)
+                        _log.Write(ex.Message);
+                    if (ex.InnerException != null && ex.InnerException.Message != null)
+                        _log.Write(ex.InnerException.Message);
+
+                    ret = false;
+
+                }
+
+            }
+
+            MovePrBar(); //5
+
+            _log.Write(string.Format("Steps: {0}", uc2PrBar.Value));
+
+            if (ret)
+            {
+                var repoFile = _hostingSystem.PathCombine(_mw.AppDir, "_repository.list");
+                if (File.Exists(repoFile))
+                {
+                    File.Delete(repoFile);
+                    File.WriteAllLines(repoFile, _mw.ServerRepoList);
+                }
+                else
+                {
+                    File.WriteAllLines(repoFile, updateList);
+                }
+
+                if (isJcomm)
+                {
+                    InstallWinService();
+
+                    _webServerConfigurator.DeleteUrlAcl(_mw.SrvData, () => MovePrBar());
+
+                    var ver = _mw.ServerRepoList.FirstOrDefault(line => line.StartsWith("JCOMM Version:")).Trim().Substring("JCOMM Version:".Length);
+                    UpdateUninstall upd = new UpdateUninstall("Fennotra Communication Services", _mw.AppDir);
+                    upd.DeleteAllUninstalls();
+                    upd.UpdateVersion(ver);
+                }
+
+                _log.Write(string.Join(Environment.NewLine, _mw.ServerRepoList));
+                _log.Write("Update completed successfully.");
+            }
+            else
+            {
+                _log.Write("*** Update completed with ERRORS!");
+            }
+
+            if (_fileOperation.FileExists(jcommExePath))
+            {
+                RunCmd(_hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe"), "start", null, () => MovePrBar());
+            }
+
+
+            return ret;
+        }
+
+        private void DeleteProcess(string exeName)
+        {
+            _log.Write("Deleting all " + exeName + " processes");
+            var kernelProcess = Process.GetProcesses().Where(pr => pr.ProcessName == exeName);
+            if (kernelProcess != null && exeName.Any())
+            {
+                foreach (var process in kernelProcess)
+                {
+                    _log.Write(string.Format("DeleteProcess: {0}", exeName));
+                    process.Kill();
+                    _log.Write(string.Format("DeleteProcess: {0} - Done.", exeName));
+                }
+            }
+        }
+
+        private void DeleteDirectory(string dir)
+        {
+            if (_hostingSystem.DirectoryExists(dir))
+            {
+                _hostingSystem.DeleteDirectory(dir, true);
+            }
+            for (int j = 0; j < 128; j++)
+            {
+                System.Threading.Thread.Sleep(256);
+                if (!_hostingSystem.DirectoryExists(dir))
+                    break;
+            }
+        }
+
+
+        private void CopyDirectory(string src, string dest)
+        {
+            _hostingSystem.CreateDirectory(dest);
+
+            foreach (var dir in _hostingSystem.GetDirectories(src, "*", System.IO.SearchOption.AllDirectories))
+                _hostingSystem.CreateDirectory(dir.Replace(src, dest));
+            foreach (var f in _hostingSystem.GetFiles(src, "*.*", System.IO.SearchOption.AllDirectories))
+                _fileOperation.FileCopy(f, f.Replace(src, dest), true);
+
+        }
+
+        private void MoveDirectory(string src, string dest)
+        {
+            CopyDirectory(src, dest);
+            DeleteDirectory(src);
+        }
+
+        /************* WIN SERVICE PART ************/
+
+        public void InstallWinService()
+        {
+            var jcommPath = _hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe");
+            try
+            {
+                string install = _mw.SrvData.UseLocalSystem ? "install --autostart" : "install  -username:" + _mw.SrvData.DomainUserName + " -password:" + _mw.SrvData.DomainUserPwd + " --autostart";
+
+                RunCmd(jcommPath, install, null, () => MovePrBar());
+            }
+            catch (Exception ex)
+            {
+                _log.Write("Install WinService:" + ex.Message);
+            }
+        }
+
+
+
+
+        /************* GENERAL PART ************/
+        // do events
+        private double MovePrBar()
+        {
+            uc2PrBar.Value++;
+            DoEvents();
+            return uc2PrBar.Value;
+        }
+
+        private void DoEvents()
+        {
+            // from http://stackoverflow.com/questions/4502037/where-is-the-application-doevents-in-wpf
+            Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate { }));
+        }
+
+        private void RunCmd(string cmd, string args, string workingDir, Action progressCallback)
+        {
+            _hostCmdExecuter.Execute(cmd, args, workingDir, progressCallback, progressCallback);
+        }
+    }
+}

@@ -1,0 +1,368 @@
+using JComm.Setup.Shared;
+using JComm.Setup.Shared.Models;
+using JComm.Setup.Shared.Utils;
+using JComm.Shared.Services;
+using JComm.Shared.Services.Interfaces;
+using JComm.Shared.Services.Log;
+using JComm.Shared.Utilities;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Threading;
+
+namespace Update
+{
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow
+    {
+        private IEnumerable<string> _updateList;
+        private bool IsRestarted;
+        private int _ucCounter = 0;
+        string programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        private SortedDictionary<string, string> _appProfile;
+
+        internal IHostRepoService _repo;
+        private readonly IHostingSystem _hostingSystem;
+        private readonly IFileOperation _fileOperation;
+        private IConfigurationService _configurationService;
+        private IUserAccountService _userAccountService;
+        private IHostAccountInfoService _accountInfoService;
+
+        public string AppDir { get; set; }
+        public bool AutoUpdate { get; set; }
+        public bool IsInit { get; set; }
+        public string TmpDir { get; set; }
+        public string[] ServerRepoList { get; set; }
+        public List<string> LocalRepoList { get; set; }
+        public ServiceDataConfig SrvData { get; set; }
+        public IEnumerable<string> SqlUpdates { get; set; }
+        public ILog Log { get; private set; }
+
+        public MainWindow()
+        {
+
+            InitializeComponent();
+
+            _hostingSystem = new HostingSystem();
+            _fileOperation = new FileOperation();
+
+            AppDir = GetInstalationDir();
+
+            var logDir = _hostingSystem.PathCombine(AppDir, "Logs");
+            _hostingSystem.CreateDirectory(logDir);
+            var logFileName = _hostingSystem.PathCombine(logDir, _hostingSystem.GetDateTimeNow().Date.ToString("yyyyMMdd") + ".update.log");
+
+            Log = LogFactory.Create(logFileName);
+
+            _repo = new HostRepoService("FennotraRepo", Log, _hostingSystem);
+
+            _userAccountService = new UserAccountService(Log);
+
+            _configurationService = new ConfigurationService(_hostingSystem, _fileOperation, SerializerFactory.Create(), _userAccountService);
+            SrvData = GetSvrData();
+
+            string[] arguments = Environment.GetCommandLineArgs();
+            AutoUpdate = arguments != null && arguments.Length > 1 && arguments[1] == "/auto";
+            IsInit = arguments != null && arguments.Length > 1 && arguments[1] == "/init";
+            IsRestarted = arguments != null && arguments.Length > 1 && arguments[1] == "/restart";
+
+            _accountInfoService = new HostAccountInfoService("FennotraRepo", SrvData.AccountCode, Log);
+
+            btnNext.IsEnabled = true;
+
+            var timer = new DispatcherTimer();
+            timer.Interval = TimeSpan.FromMilliseconds(1);
+            timer.Tick += (ob, ev) =>
+            {
+                timer.Stop();
+                DoEvents();
+                updtControl1.Init(this);
+                updtControl2.Init(this);
+
+                updateDomainUserControl.txtDomainUserName.Text = SrvData.DomainUserName;
+                updateDomainUserControl.txtDomainUserPwd.Password = SrvData.DomainUserPwd;
+                updateDomainUserControl.Init(this);
+
+                DeleteOldLogFiles();
+                if (!IsInit && !IsRestarted)
+                {
+                    if (!updateDomainUserControl.IsAuthenticatedDomainUser)
+                    {
+                        if (AutoUpdate)
+                        {
+                            try
+                            {
+                                lblHeader.Content = "Fennotra WebServer Update User Account";
+                                string m = "ACTION REQUIRED – Avoid Fennotra Communication Service (JComm) Interruption on the server: " + Environment.MachineName + "; Account Code: " + SrvData.AccountCode;
+                                _accountInfoService.NotifyAdminAsync(m, new string[] { (SrvData.WebServerAdminEmail ?? "") });
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.Write("Send email error: " + ex.Message);
+
+                            }
+
+                            Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
+                            {
+                                this.Close();
+                            }));
+
+                            return;
+
+                        }
+
+                        updtControl1.lblText2.Visibility = Visibility.Hidden;
+                        updtControl1.lblText1.Visibility = Visibility.Hidden;
+                        btnNext.IsEnabled = false;
+                        updateDomainUserControl.ButtonIsVisible += (ctDb, argums) =>
+                        {
+                            var ctUcDomainUser = ctDb as UpdateDomainUserControl;
+                            if (ctUcDomainUser.IsAuthenticatedDomainUser)
+                            {
+                                btnNext.IsEnabled = true;
+                                updateDomainUserControl.btnTestDomainUser.IsEnabled = false;
+                            }
+                            else
+                            {
+                                btnNext.IsEnabled = false;
+                                updateDomainUserControl.btnTestDomainUser.IsEnabled = true;
+
+                            }
+
+                        };
+
+
+
+                        return;
+                    }
+
+
+
+                }
+                StartUpdate();
+            };
+            timer.Start();
+
+        }
+
+        private void StartUpdate()
+        {
+            _ucCounter++;
+
+            updateDomainUserControl.Visibility = Visibility.Hidden;
+
+            lblHeader.Content = "JCOMM Update";
+            updtControl1.lblText2.Visibility = Visibility.Visible;
+            updtControl1.lblText1.Visibility = Visibility.Visible;
+
+            if (IsRestarted || IsInit)
+            {
+                AutoUpdate = true;
+            }
+
+            TmpDir = _hostingSystem.PathCombine(_hostingSystem.GetTempPath(), "~JCOMM~Tmp");
+            LocalRepoList = new List<string>();
+
+            if (!string.IsNullOrEmpty(AppDir))
+            {
+                var repoList = Directory.GetFiles(AppDir, "*repository.list");
+                foreach (var repoFile in repoList)
+                {
+                    if (File.Exists(repoFile))
+                    {
+                        var dir = _hostingSystem.GetDirectoryName(repoFile);
+                        File.Copy(repoFile, _hostingSystem.PathCombine(dir, "_repository_tmp.list"), true);
+
+                        var lines = File.ReadAllLines(repoFile);
+                        foreach (var line in lines)
+                        {
+                            LocalRepoList.Add(line.Trim());
+                        }
+                    }
+                }
+            }
+
+            DoEvents();
+
+            var serverRepos = _repo.GetAllAppRepoList(VariableName.AppRepos);
+            List<string> serverVersionSqlUpdates = null;
+            if (serverRepos != null)
+            {
+                ServerRepoList = serverRepos.ToArray();
+                var downloadCandidatesRepos = ServerRepoList.Except(LocalRepoList.ToArray());
+
+                if (downloadCandidatesRepos.Any(t => t.StartsWith("Utils.jz")))
+                {
+                    _updateList = downloadCandidatesRepos.Where(t => t.StartsWith("Utils.jz") || t.StartsWith("Common.jz"));
+                }
+                else
+                {
+                    _updateList = updtControl1.GetServerVersionUpdates(out serverVersionSqlUpdates);
+                }
+
+                SqlUpdates = serverVersionSqlUpdates;
+                btnNext.IsEnabled = true;
+
+                if (_updateList != null && _updateList.Any())
+                {
+                    if (IsInit || AutoUpdate || IsRestarted)
+                    {
+                        Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
+                        {
+                            NextStep();
+
+                        }));
+                    }
+                }
+                else
+                {
+                    btnNext.Visibility = Visibility.Hidden;
+                    btnClose.Content = "Finish";
+                    if (IsInit || AutoUpdate || IsRestarted)
+                    {
+                        Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
+                        {
+                            btnClose_Click(null, null);
+
+                        }));
+                    }
+                }
+            }
+        }
+
+        private void btnClose_Click(object sender, RoutedEventArgs e)
+        {
+            _configurationService.UpdateServiceDataConfigAsync(SrvData, _hostingSystem.PathCombine(programData, "Fennotra Software\\JCOMM\\JCOMMServiceData.json"), _accountInfoService);
+
+            Close();
+        }
+
+        public void DoEvents()
+        {
+            Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate { }));
+        }
+
+        private void btnNext_Click(object sender, RoutedEventArgs e)
+        {
+            NextStep();
+        }
+
+        private string GetInstalationDir()
+        {
+            string retv = null;
+            var filePath = _hostingSystem.PathCombine(programData, "Fennotra Software\\Applications.cfg");
+            if (File.Exists(filePath) && File.Exists(filePath))
+            {
+                string[] lines = File.ReadAllLines(filePath);
+                foreach (var line in lines)
+                {
+                    var lv = line.Split(new[] { '=' }, 2);
+                    if (lv.Count() > 1 && lv[0].Trim() == "JCOMM")
+                    {
+                        retv = lv[1].Trim();
+                        break;
+                    }
+                }
+            }
+            return retv;
+        }
+
+        private void DeleteOldLogFiles()
+        {
+            try
+            {
+                string logDir = _hostingSystem.PathCombine(AppDir, "Logs");
+
+                if (_hostingSystem.DirectoryExists(logDir))
+                {
+                    var dirInfo = _hostingSystem.GetDirectoryInformation(logDir);
+                    List<FileInfo> lstInfoFiles = _hostingSystem.GetFiles(dirInfo).Where(p => p.CreationTime < _hostingSystem.GetDateTimeNow().AddDays(-90) || p.LastWriteTime < _hostingSystem.GetDateTimeNow().AddDays(-90)).ToList();
+                    if (lstInfoFiles.Any())
+                    {
+                        FileOperation fileOperation = new FileOperation();
+                        lstInfoFiles.ForEach(f => _ = fileOperation.FileDelete(f.FullName));
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Write("Error to delete old log files : " + ex.Message);
+            }
+        }
+
+        private ServiceDataConfig GetSvrData()
+        {
+            var datjson = _hostingSystem.PathCombine(programData, "Fennotra Software\\JCOMM\\JCOMMServiceData.json");
+            return _configurationService.GetServiceDataConfig(datjson);
+        }
+
+        private void NextStep()
+        {
+            if (_ucCounter == 0)
+            {
+                StartUpdate();
+
+                return;
+            }
+
+            updtControl1.Visibility = Visibility.Hidden;
+            updtControl2.Visibility = Visibility.Visible;
+
+            lblHeader.Content = "Updating Fennotra Communication Service";
+
+            btnNext.IsEnabled = false;
+
+            var success = updtControl2.PerformUpdate(_updateList);
+
+            updtControl1.Visibility = Visibility.Visible;
+            updtControl2.Visibility = Visibility.Hidden;
+
+            lblHeader.Content = "Completing Updates";
+            updtControl1.lblText4.Content = "";
+
+            if (success)
+            {
+                updtControl1.lblText1.Content = "Click Finish to exit the Fennotra Communication Services Wizard.";
+                updtControl1.lblText2.Content = "";
+                updtControl1.lblText3.Content = "";
+            }
+            else
+            {
+                updtControl1.lblText1.Content = "Click Finish to exit the Fennotra Communication Services Wizard.";
+                updtControl1.lblText2.Content = "Update was not successful.";
+                updtControl1.lblText3.Content = " Please see log in installation folder and/or try update again.";
+            }
+
+            btnClose.Content = "Finish";
+            btnNext.Visibility = Visibility.Hidden;
+            if (AutoUpdate || IsInit)
+            {
+                Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
+                {
+                    Close();
+
+                }));
+            }
+        }
+
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            if (_appProfile != null && _appProfile.Any())
+                Log.Write("Updater not same version in package of setup.exe file.");
+
+            string removeExe = _hostingSystem.PathCombine(AppDir, "Uninstall.exe");
+            if (_fileOperation.FileExists(removeExe))
+            {
+                var arg1 = IsRestarted ? "/restart" : "";
+                var args = "/clear_tmp \"" + TmpDir + "\" " + arg1;
+                Log.Write("starting Uninstall.exe " + args);
+                _hostingSystem.StartProcessHidden(removeExe, args, AppDir);
+            }
+        }
+    }
+}

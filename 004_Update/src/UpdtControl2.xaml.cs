@@ -1,0 +1,309 @@
+using JComm.Setup.Shared;
+using JComm.Setup.Shared.Models;
+using JComm.Setup.Shared.MVVM;
+using JComm.Shared.Services;
+using JComm.Shared.Services.Interfaces;
+using JComm.Shared.Services.Log;
+using JComm.Shared.Utilities;
+using Fennotra.WebserverSetup.Shared.Services;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.AccessControl;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+
+namespace Update
+{
+    /// <summary>
+    /// Interaction logic for UpdtControl2.xaml
+    /// </summary>
+    public partial class UpdtControl2 : UserControl
+    {
+        private MainWindow _mw;
+        private IWindowServiceHelper _windowServiceHelper;
+        private IHostCmdExecuter _hostCmdExecuter;
+        private IHostingSystem _hostingSystem;
+        private IFileOperation _fileOperation;
+        private IDirectoryFileAccessService _directoryFileAccessService;
+        private WebServerConfigurator _webServerConfigurator;
+        private IHostApplicationService _hostApplicationService;
+        private readonly ISerializer _serializer;
+        private IHostZipService _hostZipService;
+        private ILog _log;
+        private IUserAccountService _userAccountService;
+
+        public UpdtControl2()
+        {
+            _serializer = SerializerFactory.Create();
+            InitializeComponent();
+        }
+
+        public void Init(MainWindow mw)
+        {
+            this._mw = mw;
+
+            _log = _mw.Log;
+
+            _userAccountService = new UserAccountService(_log);
+
+            _hostCmdExecuter = new HostCmdExecuter(_log);
+            _windowServiceHelper = new WindowServiceHelper(_log, _hostCmdExecuter);
+
+            _hostingSystem = new HostingSystem();
+            _fileOperation = new FileOperation();
+            _directoryFileAccessService = new DirectoryFileAccessService(_hostingSystem, _log);
+            _webServerConfigurator = new WebServerConfigurator(_hostCmdExecuter, _log);
+            _hostZipService = new HostZipService(_hostingSystem, _log, _hostCmdExecuter);
+            _hostApplicationService = new HostApplicationService(_log, _hostingSystem, _directoryFileAccessService, _fileOperation, _serializer, _hostCmdExecuter);
+        }
+
+        private void UninstallWinService(string exeFile)
+        {
+            _log.Write("Starting uninstall Win Service: " + exeFile);
+
+            try
+            {
+                RunCmd(exeFile, "uninstall", _mw.AppDir, () =>
+                {
+                    MovePrBar();
+                });
+            }
+            catch (Exception ex)
+            {
+                var errorMessageInner = ex.InnerException != null ? ex.InnerException.Message : "";
+                _log.Write("Error Uninstall " + JComm.Setup.Shared.Properties.Settings.Default.JCOMMServiceName + " WinService  : " + ex.Message + " Inner Exeption: " + errorMessageInner + ex.Message);
+            }
+        }
+
+        public bool PerformUpdate(IEnumerable<string> updateList)
+        {
+            uc2PrBar.Value = 0;
+            MovePrBar();
+
+            var res = true;
+            bool updateJcommService = false;
+
+            _log.Write("***************************************\n\n\n");
+            _log.Write("Update started.");
+            string winServiceFile = _hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe");
+
+            if (updateList.Any())
+            {
+                if (updateList.Any(t => t.Contains("JCOMM")))
+                {
+                    _windowServiceHelper.IsServiceStop(JComm.Setup.Shared.Properties.Settings.Default.JCOMMServiceName);
+
+                    var cversion = _mw.LocalRepoList.FirstOrDefault(t => t.Contains("Version:"));
+                    var sversion = _mw.ServerRepoList.FirstOrDefault(t => t.Contains("Version:"));
+
+                    cversion = string.IsNullOrEmpty(cversion) ? "Unknown" : cversion;
+                    sversion = string.IsNullOrEmpty(sversion) ? "Undefined" : sversion;
+
+                    updateJcommService = true;
+                    _log.Write($"Updating from '{cversion}' to '{sversion}'.");
+                }
+
+                Helper.Win32APIDllWrapper.SetDllDirectory(_mw.AppDir);
+
+                uc2PrBar.Maximum = 52;
+                MovePrBar();
+
+                var tmpDir = _mw.TmpDir;
+                _hostingSystem.CreateDirectory(_mw.TmpDir);
+
+                _directoryFileAccessService.GrantDirAccess(_mw.AppDir, FileSystemRights.ReadAndExecute);
+                _directoryFileAccessService.GrantDirAccess(Path.GetDirectoryName(_log.LogFileName), FileSystemRights.FullControl);
+
+                try
+                {
+                    DeleteDirectory(tmpDir);
+                    _mw._repo.DownloadAllRepoFiles(tmpDir, VariableName.AppRepos, updateList);
+
+                    _hostZipService.ExtractFiles(tmpDir, _mw.AppDir, () => MovePrBar(), () => MovePrBar());
+                    _hostingSystem.GetFiles(tmpDir, "Fennotra.CommunicationService.Service.exe", SearchOption.AllDirectories).ToList().ForEach(c => _webServerConfigurator.UpdateConfig(c, _mw.SrvData));
+
+
+                    if (_fileOperation.FileExists(winServiceFile))
+                    {
+                        RunCmd(winServiceFile, "stop", null, null);
+                    }
+
+                    string subDirectory = string.Empty;
+                    try
+                    {
+                        res = _hostApplicationService.MovePackagesFromTempToApplicationFolder(tmpDir, _mw.AppDir, () => MovePrBar(), out subDirectory, false);
+
+                        // uninstall jcomm svc
+                        if (updateJcommService && res && _windowServiceHelper.IsServiceInstalled(JComm.Setup.Shared.Properties.Settings.Default.JCOMMServiceName) && _fileOperation.FileExists(winServiceFile))
+                        {
+                            UninstallWinService(winServiceFile);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        for (int up = 0; up < _mw.ServerRepoList.Length; up++)
+                        {
+                            string subDir = Path.GetFileName(subDirectory);
+                            if (_mw.ServerRepoList[up].StartsWith(subDir + ".jz|"))
+                            {
+                                _mw.ServerRepoList[up] = "";
+                            }
+                            else if (_mw.ServerRepoList[up].StartsWith("Version:"))
+                            {
+                                _mw.ServerRepoList[up] = "Version: corrupted.";
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    if (ex.Message != null)
+                    {
+                        _log.Write(ex.Message);
+                    }
+                    if (ex.InnerException != null && ex.InnerException.Message != null)
+                    {
+                        _log.Write(ex.InnerException.Message);
+                    }
+                    res = false;
+                }
+            }
+
+            MovePrBar();
+            _log.Write($"Steps: {uc2PrBar.Value}");
+
+            if (res)
+            {
+                var repoListFile = _hostingSystem.PathCombine(_mw.AppDir, "_repository.list");
+                if (File.Exists(repoListFile))
+                {
+                    File.Delete(repoListFile);
+                    File.WriteAllLines(repoListFile, _mw.ServerRepoList);
+                }
+                else
+                {
+                    File.WriteAllLines(repoListFile, updateList);
+                }
+
+                if (updateJcommService)
+                {
+                    InstallWinService();
+                    _webServerConfigurator.DeleteUrlAcl(_mw.SrvData, () => MovePrBar());
+
+                    string version = _mw.ServerRepoList.FirstOrDefault(line => line.StartsWith("JCOMM Version:")).Trim().Substring("JCOMM Version:".Length);
+                    UpdateUninstall uninstall = new UpdateUninstall("Fennotra Communication Services", _mw.AppDir);
+                    uninstall.DeleteAllUninstalls();
+                    uninstall.UpdateVersion(version);
+                }
+
+                _log.Write(string.Join(Environment.NewLine, _mw.ServerRepoList));
+                _log.Write("Update completed successfully.");
+            }
+            else
+            {
+                _log.Write("*** Update completed with ERRORS!");
+            }
+
+            if (_fileOperation.FileExists(winServiceFile))
+            {
+                RunCmd(_hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe"), "start", null, () => MovePrBar());
+            }
+
+            return res;
+        }
+
+        private void DeleteProcess(string exeName)
+        {
+            _log.Write("Deleting all " + exeName + " processes");
+            IEnumerable<Process> allProcesses = Process.GetProcesses().Where(pr => pr.ProcessName == exeName);
+
+            if (allProcesses != null && exeName.Any())
+            {
+                foreach (var prc in allProcesses)
+                {
+                    _log.Write($"{nameof(DeleteProcess)}: {exeName}");
+                    prc.Kill();
+                    _log.Write($"{nameof(DeleteProcess)}: {exeName} - Done.");
+                }
+            }
+        }
+
+        private void DeleteDirectory(string dir)
+        {
+            if (_hostingSystem.DirectoryExists(dir))
+            {
+                _hostingSystem.DeleteDirectory(dir, true);
+            }
+
+            var delayMs = 256;
+            var n = 128;
+            for (int i = 0; i < n; i++)
+            {
+                Thread.Sleep(delayMs);
+                if (!_hostingSystem.DirectoryExists(dir))
+                {
+                    break;
+                }
+            }
+        }
+
+        private void CopyDirectory(string src, string dest)
+        {
+            _hostingSystem.CreateDirectory(dest);
+            foreach (string dirPath in _hostingSystem.GetDirectories(src, "*", SearchOption.AllDirectories))
+            {
+                _hostingSystem.CreateDirectory(dirPath.Replace(src, dest));
+            }
+
+            foreach (string newPath in _hostingSystem.GetFiles(src, "*.*", SearchOption.AllDirectories))
+            {
+                _fileOperation.FileCopy(newPath, newPath.Replace(src, dest), true);
+            }
+        }
+
+        private void MoveDirectory(string src, string dest)
+        {
+            CopyDirectory(src, dest);
+            DeleteDirectory(src);
+        }
+
+        public void InstallWinService()
+        {
+            string winServiceFile = _hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe");
+
+            try
+            {
+                RunCmd(winServiceFile, "install  -username:" + _mw.SrvData.DomainUserName + " -password:" + _mw.SrvData.DomainUserPwd + " --autostart", null, () =>
+                {
+                    MovePrBar();
+                });
+            }
+            catch (Exception ex)
+            {
+                _log.Write("Install WinService:" + ex.Message);
+            }
+        }
+
+        private double MovePrBar()
+        {
+            uc2PrBar.Value += 1;
+            DoEvents();
+            return uc2PrBar.Value;
+        }
+
+        private void DoEvents()
+        {
+            Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate { }));
+        }
+
+        private void RunCmd(string cmd, string args, string workingDir, Action progressCallback)
+        {
+            _hostCmdExecuter.Execute(cmd, args, workingDir, progressCallback, progressCallback);
+        }
+    }
+}
