@@ -1,6 +1,5 @@
 using JComm.Setup.Shared;
 using JComm.Setup.Shared.Models;
-using JComm.Setup.Shared.Utils;
 using JComm.Shared.Services;
 using JComm.Shared.Services.Interfaces;
 using JComm.Shared.Services.Log;
@@ -202,7 +201,7 @@ namespace Update
                 }
                 else
                 {
-                    _updateList = updtControl1.GetServerVersionUpdates(out serverVersionSqlUpdates);
+                    _updateList = updtControl1.GetServerVersionUpdates(ref serverVersionSqlUpdates);
                 }
 
                 SqlUpdates = serverVersionSqlUpdates;

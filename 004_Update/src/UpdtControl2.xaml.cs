@@ -1,6 +1,5 @@
 using JComm.Setup.Shared;
 using JComm.Setup.Shared.Models;
-using JComm.Setup.Shared.MVVM;
 using JComm.Shared.Services;
 using JComm.Shared.Services.Interfaces;
 using JComm.Shared.Services.Log;

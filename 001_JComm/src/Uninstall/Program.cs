@@ -250,7 +250,7 @@ namespace Uninstall
                                 foreach (var file in repofiles)
                                 {
                                     var cutFile = file.Substring(topFolderLength);
-                                    if (cutFile.StartsWith("Logs\\"))
+                                    if (cutFile.StartsWith("Logs" + System.IO.Path.DirectorySeparatorChar))
                                         continue;
                                     if (!allowExists.Contains(cutFile))
                                         deleteFiles.Add(file);
@@ -319,7 +319,7 @@ namespace Uninstall
                         {
                             // Uninstall.exe is still running here, so it is left for the delayed
                             // delete below. The match is case-sensitive.
-                            if (!file.EndsWith("\\Uninstall.exe"))
+                            if (!file.EndsWith(System.IO.Path.DirectorySeparatorChar + "Uninstall.exe"))
                                 _fileOperation.FileDelete(file);
                         }
                         catch (Exception ex)
@@ -331,7 +331,9 @@ namespace Uninstall
                     if (appDirs.ContainsKey(VariableName.APPLICATION))
                         appDirs.Remove(VariableName.APPLICATION);
 
-                    // Delay deleting uninstall.exe
+                    // Delay deleting uninstall.exe; where cmd.exe or the short name cannot be had, the
+                    // warning is logged and the rest of the uninstall goes on.
+                    try
                     {
                         // Use short name because of space/blank chare
                         string longPath = _hostingSystem.PathCombine(new[] { fennotraDir, "Uninstall.exe" });
@@ -342,6 +344,10 @@ namespace Uninstall
                         // cmd runs from the desktop so its current directory is not inside the
                         // folder being emptied.
                         _hostingSystem.StartProcessHidden("cmd.exe", arguments, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+                    }
+                    catch (Exception ex)
+                    {
+                        _log?.Write("Warning Uninstall.exe", ex);
                     }
                 }
 

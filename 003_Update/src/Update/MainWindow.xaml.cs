@@ -278,7 +278,7 @@ namespace Update
             // null, ServerRepoList, _updateList and SqlUpdates keep whatever values they held
             // before.
             var serverRepoList = _repo.GetAllAppRepoList(VariableName.AppRepos);
-            IEnumerable<string> sqlUpdates = null;
+            List<string> sqlUpdates = null;
 
             if (serverRepoList != null)
             {

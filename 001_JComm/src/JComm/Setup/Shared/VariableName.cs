@@ -26,6 +26,10 @@ namespace JComm.Setup.Shared
         /// Lives in the install folder and is deleted at the end of the update cleanup.
         /// </summary>
         public const string TMPREPOLIST = "_repository_tmp.list";
+        /// <summary>
+        /// Lists every file, relative to the install folder, that the installed packages hold.
+        /// </summary>
+        public const string REPOFILES = "_repofiles.list";
         public const string TMP_FOLDER = "~JCOMM~Tmp";
         /// <summary>
         /// Staging subfolder whose children are repositories. The "Common" child is installed to a

@@ -100,7 +100,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             var result = false;
             if (IsServiceInstalled(serviceName))
             {
-                var service = new ServiceController(Settings.Default.JCOMMServiceName);
+                var service = new ServiceController(serviceName);
                 if (service != null)
                 {
                     // Do nothing when status is Running or StartPending
