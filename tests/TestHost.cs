@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using JComm.Setup.Shared;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -64,6 +65,37 @@ namespace JComm.Tests
                 process.WaitForExit();
                 Assert.True(process.ExitCode == 0, output);
                 return output;
+            }
+        }
+
+        /// <summary>
+        /// The package server stand-in on a free port of 127.0.0.1, serving the folder; the
+        /// services find it through the FennotraRepo variable.
+        /// </summary>
+        public static Process StartRepoServer(string folder)
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = Start(Path.Combine(Bin, "RepoServer.exe"), "\"" + folder + "\" " + port);
+            server.StandardOutput.ReadLine();
+            Environment.SetEnvironmentVariable(VariableName.ENV_VARIABLE, "http://127.0.0.1:" + port);
+            return server;
+        }
+
+        /// <summary>
+        /// A package: a 7z archive of the given files.
+        /// </summary>
+        public static void Pack(string archive, params string[] files)
+        {
+            var content = NewDir();
+            Write(content, files);
+            Directory.CreateDirectory(Path.GetDirectoryName(archive));
+            using (var process = Process.Start(new ProcessStartInfo("7z", "a \"" + archive + "\" .") { WorkingDirectory = content, UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
             }
         }
 
