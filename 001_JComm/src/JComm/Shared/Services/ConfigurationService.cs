@@ -1,5 +1,7 @@
 using System.Data.SqlClient;
+using System.Linq;
 using System.Threading.Tasks;
+using JComm.Setup.Shared;
 using JComm.Setup.Shared.Models;
 using JComm.Shared.Services.Interfaces;
 using JComm.Shared.Utilities;
@@ -7,8 +9,8 @@ using JComm.Shared.Utilities;
 namespace JComm.Shared.Services
 {
     /// <summary>
-    /// Reads and writes the service data file (JCOMMServiceData.json) and builds the database
-    /// connection strings.
+    /// Reads and writes the service data file (JCOMMServiceData.json), registers the install
+    /// folder in Applications.cfg and builds the database connection strings.
     /// </summary>
     public class ConfigurationService : IConfigurationService
     {
@@ -42,6 +44,17 @@ namespace JComm.Shared.Services
                 _fileOperation.WriteToFile(path, new[] { _serializer.Serialize(srvData) });
                 return true;
             });
+        }
+
+        /// <summary>
+        /// Makes folder the one JCOMM entry of Applications.cfg; the other applications' lines
+        /// stay.
+        /// </summary>
+        public void RegisterApplicationFolder(string applicationsCfg, string folder)
+        {
+            var lines = _fileOperation.FileExists(applicationsCfg) ? _fileOperation.ReadAllLines(applicationsCfg) : new string[0];
+            _fileOperation.WriteToFile(applicationsCfg, lines.Where(l => l.Split('=')[0].Trim() != VariableName.APPLICATION)
+                .Concat(new[] { VariableName.APPLICATION + "=" + folder }));
         }
 
         public string BuildSqlAuthenticationConnectionString(string server, string database, string userName, string password)

@@ -32,6 +32,7 @@ namespace JComm.Shared.Services.Interfaces
     {
         ServiceDataConfig GetServiceDataConfig(string path);
         Task<bool> UpdateServiceDataConfigAsync(ServiceDataConfig srvData, string path, IHostAccountInfoService accountInfoService);
+        void RegisterApplicationFolder(string applicationsCfg, string folder);
         string BuildSqlAuthenticationConnectionString(string server, string database, string userName, string password);
         string BuildWindowsAuthenticationConnectionString(string server, string database, string domainUserName, string domainUserPwd);
     }
