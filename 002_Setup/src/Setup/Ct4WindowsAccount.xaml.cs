@@ -56,8 +56,9 @@ namespace Setup
         private void btnTestDomainUser_Click(object sender, RoutedEventArgs e)
         {
             var isValid = _userAccountService.IsValidUser(txtDomainUserName.Text, txtDomainUserPwd.Password);
-            _mw.Log.Write(txtDomainUserName.Text + ": " + (isValid ? VariableName.WinAccountMessage.UserValid : VariableName.WinAccountMessage.NotValidateAccount));
-            MessageBox.Show(isValid ? VariableName.WinAccountMessage.UserValid : VariableName.WinAccountMessage.NotValidateAccount, VariableName.DISPLAY_NAME);
+            var message = isValid ? VariableName.WinAccountMessage.UserValid : VariableName.WinAccountMessage.NotValidateAccount;
+            _mw.Log.Write(txtDomainUserName.Text + ": " + message);
+            MessageBox.Show(message, VariableName.DISPLAY_NAME);
             SetAuthenticated(isValid);
         }
 

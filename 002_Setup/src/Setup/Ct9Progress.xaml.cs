@@ -66,7 +66,7 @@ namespace Setup
                     .ForEach(c => new WebServerConfigurator(_hostCmdExecuter, _log).UpdateConfig(c, _mw.SrvData));
                 var directoryFileAccessService = new DirectoryFileAccessService(_hostingSystem, _log);
                 new HostApplicationService(_log, _hostingSystem, directoryFileAccessService, _fileOperation, SerializerFactory.Create(), _hostCmdExecuter)
-                    .MovePackagesFromTempToApplicationFolder(tmpDir, _mw.AppDir, MovePrBar, out var failedPackage, true);
+                    .MovePackagesFromTempToApplicationFolder(tmpDir, _mw.AppDir, MovePrBar, out _, true);
                 MovePrBar();
 
                 _configurationService.UpdateServiceDataConfigAsync(_mw.SrvData, _mw.DataCfgPath, null).Wait();
