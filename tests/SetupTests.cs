@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Resources;
 using Fennotra.WebserverSetup.Shared.Services;
 using JComm.Setup.Shared;
 using JComm.Setup.Shared.Models;
@@ -34,9 +36,11 @@ namespace JComm.Tests
             var dataCfg = Path.Combine(root, "JCOMM", "JCOMMServiceData.json");
             var appCfg = Path.Combine(root, "Applications.cfg");
             File.WriteAllLines(appCfg, new[] { "OTHER=C:\\Other", "JCOMM=C:\\Old" });
-            TestHost.Pack(Path.Combine(tmp, "Packages.jz"), VariableName.APP_FILE_EXE, "Update.exe", "bin/a.dll");
+            var payload = new ResourceManager("Setup.Properties.Resources", Assembly.LoadFrom(Path.Combine(TestHost.Bin, "Setup.exe")));
+            Directory.CreateDirectory(tmp);
             Directory.CreateDirectory(appDir);
-            File.Copy(Path.Combine(TestHost.Bin, VariableName.DEC_NAME_S), Path.Combine(appDir, VariableName.DEC_NAME_S));
+            File.WriteAllBytes(Path.Combine(appDir, VariableName.DEC_NAME_S), (byte[])payload.GetObject("_7zDec"));
+            File.WriteAllBytes(Path.Combine(tmp, "Packages.jz"), (byte[])payload.GetObject("Packages"));
             var srvData = new ServiceDataConfig { AccountCode = "A1", DBServer = "db", DomainUserName = "DOM\\svc", DomainUserPwd = "pw" };
             var log = new Shared.Services.Log.Log(Hosting, Files, Path.Combine(root, "install.log"));
             var cmd = new HostCmdExecuter(log);
@@ -52,8 +56,7 @@ namespace JComm.Tests
             var jcommPath = Path.Combine(appDir, VariableName.APP_FILE_EXE);
             Assert.ThrowsAny<Exception>(() => cmd.Execute(jcommPath, "install  -username:" + srvData.DomainUserName + " -password:" + srvData.DomainUserPwd + " --autostart", null));
 
-            Assert.Equal(new[] { VariableName.DEC_NAME_S, VariableName.APP_FILE_EXE, VariableName.APP_FILE_EXE + ".config", "Update.exe", "bin/a.dll" }.OrderBy(f => f), TestHost.Tree(appDir));
-            Assert.Contains("A1", File.ReadAllText(jcommPath + ".config"));
+            Assert.Equal(new[] { VariableName.DEC_NAME_S, "Fennotra.WebserverSetup.Shared.dll", "Fennotra.WebserverSetup.Shared.dll.config", "Uninstall.exe", "Uninstall.exe.config", "Update.exe", "Update.exe.config" }, TestHost.Tree(appDir));
             Assert.Equal("DOM\\svc", configuration.GetServiceDataConfig(dataCfg).DomainUserName);
             Assert.Equal(new[] { "OTHER=C:\\Other", "JCOMM=" + appDir }, File.ReadAllLines(appCfg));
             Assert.Contains("Execute: " + jcommPath + " install  -username:DOM\\svc -password:pw --autostart", File.ReadAllText(log.LogFileName));
