@@ -1,3 +1,6 @@
+using System;
+using System.Reflection;
+using System.Resources;
 using System.Windows;
 
 namespace Setup
@@ -7,5 +10,24 @@ namespace Setup
 	/// </summary>
 	public partial class App : Application
 	{
+		public App()
+		{
+			AppDomain.CurrentDomain.AssemblyResolve += CurrentDomainAssemblyResolve;
+		}
+
+		private Assembly CurrentDomainAssemblyResolve(object sender, ResolveEventArgs args)
+		{
+			string assemblyName = args.Name.Contains(",") ? args.Name.Substring(0, args.Name.IndexOf(',')) : args.Name.Replace(".dll", "");
+			assemblyName = assemblyName.Replace(".", "_");
+
+			if (assemblyName.EndsWith("_resources"))
+			{
+				return null;
+			}
+
+			ResourceManager rm = new ResourceManager(GetType().Namespace + ".Properties.Resources", Assembly.GetExecutingAssembly());
+
+			return Assembly.Load((byte[])rm.GetObject(assemblyName));
+		}
 	}
 }
