@@ -54,12 +54,12 @@ namespace JComm.Tests
             configuration.UpdateServiceDataConfigAsync(srvData, dataCfg, null).Wait();
             configuration.RegisterApplicationFolder(appCfg, appDir);
             var jcommPath = Path.Combine(appDir, VariableName.APP_FILE_EXE);
-            Assert.ThrowsAny<Exception>(() => cmd.Execute(jcommPath, "install  -username:" + srvData.DomainUserName + " -password:" + srvData.DomainUserPwd + " --autostart", null));
+            Assert.ThrowsAny<Exception>(() => cmd.Execute(jcommPath, "install  -username:\"" + srvData.DomainUserName + "\" -password:\"" + srvData.DomainUserPwd?.Replace("\"", "\\\"") + "\" --autostart", null));
 
             Assert.Equal(new[] { VariableName.DEC_NAME_S, "Fennotra.WebserverSetup.Shared.dll", "Fennotra.WebserverSetup.Shared.dll.config", "Uninstall.exe", "Uninstall.exe.config", "Update.exe", "Update.exe.config" }, TestHost.Tree(appDir));
             Assert.Equal("DOM\\svc", configuration.GetServiceDataConfig(dataCfg).DomainUserName);
             Assert.Equal(new[] { "OTHER=C:\\Other", "JCOMM=" + appDir }, File.ReadAllLines(appCfg));
-            Assert.Contains("Execute: " + jcommPath + " install  -username:DOM\\svc -password:pw --autostart", File.ReadAllText(log.LogFileName));
+            Assert.Contains("Execute: " + jcommPath + " install  -username:\"DOM\\svc\" -password:\"pw\" --autostart", File.ReadAllText(log.LogFileName));
         }
 
         [Fact]

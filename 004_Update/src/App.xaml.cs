@@ -27,7 +27,8 @@ namespace Update
 
             ResourceManager rm = new ResourceManager(GetType().Namespace + ".Properties.Resources", Assembly.GetExecutingAssembly());
 
-            return Assembly.Load((byte[])rm.GetObject(assemblyName));
+            var assembly = (byte[])rm.GetObject(assemblyName);
+            return assembly == null ? null : Assembly.Load(assembly);
 
         }
     }

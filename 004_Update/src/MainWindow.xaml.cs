@@ -76,7 +76,7 @@ namespace Update
 
             var timer = new DispatcherTimer();
             timer.Interval = TimeSpan.FromMilliseconds(1);
-            timer.Tick += (ob, ev) =>
+            timer.Tick += async (ob, ev) =>
             {
                 timer.Stop();
                 DoEvents();
@@ -98,7 +98,7 @@ namespace Update
                             {
                                 lblHeader.Content = "Fennotra WebServer Update User Account";
                                 string m = "ACTION REQUIRED – Avoid Fennotra Communication Service (JComm) Interruption on the server: " + Environment.MachineName + "; Account Code: " + SrvData.AccountCode;
-                                _accountInfoService.NotifyAdminAsync(m, new string[] { (SrvData.WebServerAdminEmail ?? "") });
+                                await _accountInfoService.NotifyAdminAsync(m, new string[] { (SrvData.WebServerAdminEmail ?? "") });
                             }
                             catch (Exception ex)
                             {
@@ -232,11 +232,19 @@ namespace Update
                     }
                 }
             }
+            else if (IsInit || AutoUpdate || IsRestarted)
+            {
+                Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
+                {
+                    btnClose_Click(null, null);
+
+                }));
+            }
         }
 
         private void btnClose_Click(object sender, RoutedEventArgs e)
         {
-            _configurationService.UpdateServiceDataConfigAsync(SrvData, _hostingSystem.PathCombine(programData, "Fennotra Software\\JCOMM\\JCOMMServiceData.json"), _accountInfoService);
+            _configurationService.UpdateServiceDataConfigAsync(SrvData, _hostingSystem.PathCombine(programData, "Fennotra Software\\JCOMM\\JCOMMServiceData.json"), _accountInfoService).Wait();
 
             Close();
         }

@@ -143,8 +143,10 @@ namespace Update
                             UninstallWinService(winServiceFile);
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        _log.Write("Error moving packages from " + subDirectory + ": " + ex.Message);
+                        res = false;
                         for (int up = 0; up < _mw.ServerRepoList.Length; up++)
                         {
                             string subDir = Path.GetFileName(subDirectory);
@@ -194,7 +196,7 @@ namespace Update
                     InstallWinService();
                     _webServerConfigurator.DeleteUrlAcl(_mw.SrvData, () => MovePrBar());
 
-                    string version = _mw.ServerRepoList.FirstOrDefault(line => line.StartsWith("JCOMM Version:")).Trim().Substring("JCOMM Version:".Length);
+                    string version = (_mw.ServerRepoList.FirstOrDefault(line => line.StartsWith("JCOMM Version:")) ?? "JCOMM Version:").Trim().Substring("JCOMM Version:".Length);
                     UpdateUninstall uninstall = new UpdateUninstall("Fennotra Communication Services", _mw.AppDir);
                     uninstall.DeleteAllUninstalls();
                     uninstall.UpdateVersion(version);
@@ -277,7 +279,7 @@ namespace Update
 
             try
             {
-                RunCmd(winServiceFile, "install  -username:" + _mw.SrvData.DomainUserName + " -password:" + _mw.SrvData.DomainUserPwd + " --autostart", null, () =>
+                RunCmd(winServiceFile, "install  -username:\"" + _mw.SrvData.DomainUserName + "\" -password:\"" + _mw.SrvData.DomainUserPwd?.Replace("\"", "\\\"") + "\" --autostart", null, () =>
                 {
                     MovePrBar();
                 });

@@ -337,10 +337,10 @@ namespace Uninstall
                     {
                         // Use short name because of space/blank chare
                         string longPath = _hostingSystem.PathCombine(new[] { fennotraDir, "Uninstall.exe" });
-                        // If no short name can be obtained, the long path is used unquoted.
+                        // If no short name can be obtained, the long path is used; it is quoted either way.
                         string shortPath = GetShortPathName(longPath);
 
-                        var arguments = string.Format("/c \"ping 127.0.0.1 -n 4 > nul & del /s /q {0}\"", shortPath);
+                        var arguments = string.Format("/c \"ping 127.0.0.1 -n 4 > nul & del /s /q \"{0}\"\"", shortPath);
                         // cmd runs from the desktop so its current directory is not inside the
                         // folder being emptied.
                         _hostingSystem.StartProcessHidden("cmd.exe", arguments, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));

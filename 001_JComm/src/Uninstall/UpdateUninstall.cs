@@ -45,12 +45,12 @@ namespace Uninstall
         private List<string> GetKeysToDelete(RegistryKey hKey)
         {
             var retVal = new List<string>();
-            var uninstallKey = hKey.OpenSubKey(UNINSTALL_KEY);
+            using var uninstallKey = hKey.OpenSubKey(UNINSTALL_KEY);
             if (uninstallKey == null)
                 return retVal;
             foreach (var productKeyName in uninstallKey.GetSubKeyNames())
             {
-                var productKey = hKey.OpenSubKey(UNINSTALL_KEY + @"\" + productKeyName);
+                using var productKey = hKey.OpenSubKey(UNINSTALL_KEY + @"\" + productKeyName);
                 // The comparison is exact and case-sensitive. An entry without a DisplayName
                 // compares as "".
                 if (productKey != null && productKey
@@ -72,24 +72,31 @@ namespace Uninstall
         {
             string uninstallSoft = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + _displayName;
             RegistryKey key = Registry.LocalMachine.OpenSubKey(uninstallSoft, true);
-            if (key == null)
+            try
             {
-                key = Registry.LocalMachine.CreateSubKey(uninstallSoft);
-                key.SetValue("DisplayVersion", version, RegistryValueKind.String);
-                key.SetValue("DisplayIcon", _appDir + "\\" + VariableName.APP_FILE_EXE, RegistryValueKind.String);
-                key.SetValue("DisplayName", _displayName, RegistryValueKind.String);
+                if (key == null)
+                {
+                    key = Registry.LocalMachine.CreateSubKey(uninstallSoft);
+                    key.SetValue("DisplayVersion", version, RegistryValueKind.String);
+                    key.SetValue("DisplayIcon", _appDir + "\\" + VariableName.APP_FILE_EXE, RegistryValueKind.String);
+                    key.SetValue("DisplayName", _displayName, RegistryValueKind.String);
 
-                key.SetValue("InstallDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm"), RegistryValueKind.String);
-                key.SetValue("InstallLocation", _appDir, RegistryValueKind.String);
-                key.SetValue("ModifyPath", _appDir + "\\Update.exe", RegistryValueKind.String);
+                    key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"), RegistryValueKind.String);
+                    key.SetValue("InstallLocation", _appDir, RegistryValueKind.String);
+                    key.SetValue("ModifyPath", _appDir + "\\Update.exe", RegistryValueKind.String);
 
-                key.SetValue("Publisher", "Fennotra Construction Software Inc.", RegistryValueKind.String);
-                key.SetValue("UninstallString", _appDir + "\\Uninstall.exe", RegistryValueKind.String);
+                    key.SetValue("Publisher", "Fennotra Construction Software Inc.", RegistryValueKind.String);
+                    key.SetValue("UninstallString", _appDir + "\\Uninstall.exe", RegistryValueKind.String);
 
+                }
+                else
+                {
+                    key.SetValue("DisplayVersion", version, RegistryValueKind.String);
+                }
             }
-            else
+            finally
             {
-                key.SetValue("DisplayVersion", version, RegistryValueKind.String);
+                key?.Close();
             }
 
             DeleteUninstall(Registry.CurrentUser);

@@ -145,17 +145,17 @@ namespace Setup
 
                 // Switches on the command line divert to unattended mode. AutoRun may queue a Next
                 // click, and the close queued here is added after it at the same priority, so the
-                // dispatcher runs the install first and closes afterwards. The close is queued
-                // whatever AutoRun returns.
+                // dispatcher runs the install first and closes afterwards. When AutoRun fails, the
+                // window stays open with its message.
                 var args = Environment.GetCommandLineArgs();
                 var argsDic = _hostingSystem.GetCommandArguments(args);
                 if (argsDic.Count > 1)
                 {
-                    AutoRun(argsDic);
-                    Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
-                    {
-                        btnClose_Click(btnClose, null);
-                    }));
+                    if (AutoRun(argsDic))
+                        Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
+                        {
+                            btnClose_Click(btnClose, null);
+                        }));
 
                     return;
 
@@ -226,7 +226,7 @@ namespace Setup
 
             SrvData.DomainUserName = args["user"];
             SrvData.DomainUserPwd = args["pwd"];
-            if (string.IsNullOrEmpty(SrvData.DomainUserName) && string.IsNullOrEmpty(SrvData.DBPassword))
+            if (string.IsNullOrEmpty(SrvData.DomainUserName) && string.IsNullOrEmpty(SrvData.DomainUserPwd))
             {
                 SrvData.UseLocalSystem = true;
                 SrvData.DomainUserName = string.Empty;
@@ -288,8 +288,9 @@ namespace Setup
                 Log);
 
             // Because of ??, the database is queried only when no account switch was given.
-            SrvData.AccountCode = args["account"] ?? repositoryService.GetAccountCode();
+            SrvData.AccountCode = args["accountcode"] ?? repositoryService.GetAccountCode();
             SrvData.WebServerAdminEmail = args["email"];
+            SrvData.CnCertificate = args["cncert"];
 
             IsAuto = true;
             // Setting the counter to 5 makes the queued Next click run the install branch
@@ -758,7 +759,9 @@ namespace Setup
 
                 if (this._ucCounter == 5)
                 {
-                    // From the data folder page back to the setup details page.
+                    // From the data folder page back to the setup details page, which has no check
+                    // of its own, so Next is enabled.
+                    btnNext.IsEnabled = true;
                     btnPrevious.Visibility = Visibility.Visible; 
 
                     HideAllControls();

@@ -23,7 +23,8 @@ namespace Update
 
             if (dllName.EndsWith("_resources")) return null;
             ResourceManager rm = new ResourceManager(GetType().Namespace + ".Properties.Resources", Assembly.GetExecutingAssembly());
-            return Assembly.Load((byte[])rm.GetObject(dllName));
+            var assembly = (byte[])rm.GetObject(dllName);
+            return assembly == null ? null : Assembly.Load(assembly);
         }
     }
 }

@@ -160,7 +160,7 @@ namespace Update
             // tick and therefore runs exactly once.
             var restartTime = new DispatcherTimer();
             restartTime.Interval = TimeSpan.FromMilliseconds(1);
-            restartTime.Tick += (ob, ev) =>
+            restartTime.Tick += async (ob, ev) =>
             {
                 restartTime.Stop();
                 // Flushes pending background-priority dispatcher work so the window is drawn
@@ -193,8 +193,8 @@ namespace Update
                         {
                             lblHeader.Content = "Jcomm Update User Account";
                             var emailSubject = $"ACTION REQUIRED – Avoid Fennotra Communication Service (JComm) Interruption on the server: {Environment.MachineName}; Account Code: {SrvData.AccountCode}";
-                            _accountInfoService.NotifyAdminAsync(emailSubject, new[] { SrvData.WebServerAdminEmail ?? "" });
-                            _configurationService.UpdateServiceDataConfigAsync(SrvData, _hostingSystem.PathCombine(programData,
+                            await _accountInfoService.NotifyAdminAsync(emailSubject, new[] { SrvData.WebServerAdminEmail ?? "" });
+                            await _configurationService.UpdateServiceDataConfigAsync(SrvData, _hostingSystem.PathCombine(programData,
                                 VariableName.DATACFGPATH), _accountInfoService);
                         }
                         catch (Exception mailex)
@@ -276,7 +276,7 @@ namespace Update
 
             // Asks the repository service for the lists of every name in AppRepos; when it returns
             // null, ServerRepoList, _updateList and SqlUpdates keep whatever values they held
-            // before.
+            // before, and an unattended run closes.
             var serverRepoList = _repo.GetAllAppRepoList(VariableName.AppRepos);
             List<string> sqlUpdates = null;
 
@@ -333,6 +333,13 @@ namespace Update
                         }));
                     }
                 }
+            }
+            else if (IsInit || AutoUpdate || IsRestarted)
+            {
+                Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
+                {
+                    btnClose_Click(null, null);
+                }));
             }
         }
         #region Event Handlers
@@ -590,7 +597,7 @@ namespace Update
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private async void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
 
             // The checkbox counts as checked only when IsChecked is true; null or false both mean
@@ -601,10 +608,9 @@ namespace Update
             SrvData.WebServerAdminEmail = updateDomainUserControl.txtAdminEmail.Text;
             SrvData.DomainUserName = updateDomainUserControl.txtDomainUserName.Text;
             SrvData.DomainUserPwd = updateDomainUserControl.txtDomainUserPwd.Password;
-            // As an async void handler, the window does not wait for this save: closing continues
-            // while the task runs, and the lines below execute once it completes.
-            await _configurationService.UpdateServiceDataConfigAsync(SrvData, _hostingSystem.PathCombine(programData,
-                VariableName.DATACFGPATH), _accountInfoService);
+            // The window waits for this save, so it is written before the program ends.
+            _configurationService.UpdateServiceDataConfigAsync(SrvData, _hostingSystem.PathCombine(programData,
+                VariableName.DATACFGPATH), _accountInfoService).Wait();
            
 
             if (_appProfile != null && _appProfile.Any())

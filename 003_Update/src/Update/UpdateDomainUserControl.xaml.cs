@@ -61,7 +61,6 @@ namespace Update
             IsAuthenticatedDomainUser = mw.SrvData.UseLocalSystem || IsAuthenticated();
             _mw.SrvData.UserAccountLock = !IsAuthenticatedDomainUser;
             btnTestDomainUser.IsEnabled = !IsAuthenticatedDomainUser;
-            btnTestDomainUser.IsEnabled = true;
             // Stores the startup result again and keeps the label hidden until the user runs a
             // test.
             ResetTestUserDomain(IsAuthenticatedDomainUser, Visibility.Hidden);
@@ -168,6 +167,7 @@ namespace Update
             catch (UnauthorizedAccessException ex)
             {
                 _log.Write("Unauthorized Access Exception: " + ex.Message);
+                result = false;
                 ResetTestUserDomain(false, Visibility.Visible, "Could not validate the account", "#FFEA3146");
             }
 

@@ -80,7 +80,7 @@ namespace Update
             if (hKey == null)
                 return result;
 
-            RegistryKey hGloAppKeyBrowse = hKey.OpenSubKey(CRegistryGloAppKeyBrowse);
+            using RegistryKey hGloAppKeyBrowse = hKey.OpenSubKey(CRegistryGloAppKeyBrowse);
 
             if (hGloAppKeyBrowse == null)
                 return result;
@@ -93,7 +93,7 @@ namespace Update
             foreach (var key in keys)
             {
                 var KeyCRegistryGloAppKeyBrowse = CRegistryGloAppKeyBrowse + "\\" + key;
-                RegistryKey hGloAppKeyBrowseNext = hKey.OpenSubKey(KeyCRegistryGloAppKeyBrowse);
+                using RegistryKey hGloAppKeyBrowseNext = hKey.OpenSubKey(KeyCRegistryGloAppKeyBrowse);
 
                 Object name = hGloAppKeyBrowseNext.GetValue("DisplayName", "");
 
@@ -113,25 +113,32 @@ namespace Update
             string uninstallRegRoot = CRegistryGloAppKeyBrowse + "\\" + _displayName;
             // Opened writable so the existing-entry branch can overwrite values.
             RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(uninstallRegRoot, true);
-            if (registryKey == null)
+            try
             {
-                registryKey = Registry.LocalMachine.CreateSubKey(uninstallRegRoot);
-                registryKey.SetValue(KRegVersionKey, version, RegistryValueKind.String);
-                registryKey.SetValue(KRegDisplayIconKey, _appDir + @"\Fennotra.CommunicationService.Service.exe", RegistryValueKind.String);
-                registryKey.SetValue(KRegDisplayNameKey, _displayName, RegistryValueKind.String);
-                // The install date, publisher and paths are written only when the entry is
-                // created, so later updates keep them.
-                registryKey.SetValue(KRegInstallDateKey, DateTime.Now.ToString("yyyy-MM-dd HH:mm"), RegistryValueKind.String);
-                registryKey.SetValue(KRegInstallLocationKey, _appDir, RegistryValueKind.String);
-                registryKey.SetValue(KRegModifyPathKey, _appDir + @"\Update.exe", RegistryValueKind.String);
-                registryKey.SetValue(KPublisherKey, "Fennotra Construction Software Inc.", RegistryValueKind.String);
-                registryKey.SetValue(KRegUninstallStringKey, _appDir + @"\Uninstall.exe", RegistryValueKind.String);
-                registryKey.SetValue(KRegVersionCalcSizeSoftware, size, RegistryValueKind.DWord);
+                if (registryKey == null)
+                {
+                    registryKey = Registry.LocalMachine.CreateSubKey(uninstallRegRoot);
+                    registryKey.SetValue(KRegVersionKey, version, RegistryValueKind.String);
+                    registryKey.SetValue(KRegDisplayIconKey, _appDir + @"\Fennotra.CommunicationService.Service.exe", RegistryValueKind.String);
+                    registryKey.SetValue(KRegDisplayNameKey, _displayName, RegistryValueKind.String);
+                    // The install date, publisher and paths are written only when the entry is
+                    // created, so later updates keep them.
+                    registryKey.SetValue(KRegInstallDateKey, DateTime.Now.ToString("yyyyMMdd"), RegistryValueKind.String);
+                    registryKey.SetValue(KRegInstallLocationKey, _appDir, RegistryValueKind.String);
+                    registryKey.SetValue(KRegModifyPathKey, _appDir + @"\Update.exe", RegistryValueKind.String);
+                    registryKey.SetValue(KPublisherKey, "Fennotra Construction Software Inc.", RegistryValueKind.String);
+                    registryKey.SetValue(KRegUninstallStringKey, _appDir + @"\Uninstall.exe", RegistryValueKind.String);
+                    registryKey.SetValue(KRegVersionCalcSizeSoftware, size, RegistryValueKind.DWord);
+                }
+                else
+                {
+                    registryKey.SetValue(KRegVersionKey, version, RegistryValueKind.String);
+                    registryKey.SetValue(KRegVersionCalcSizeSoftware, size, RegistryValueKind.DWord);
+                }
             }
-            else
+            finally
             {
-                registryKey.SetValue(KRegVersionKey, version, RegistryValueKind.String);
-                registryKey.SetValue(KRegVersionCalcSizeSoftware, size, RegistryValueKind.DWord);
+                registryKey?.Close();
             }
 
             // Only CurrentUser is cleaned, so the LocalMachine entry just written remains.

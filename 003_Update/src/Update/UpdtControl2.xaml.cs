@@ -145,8 +145,10 @@ namespace Update
                         }
                     }
 
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        _log.Write("Error moving packages from " + exceptionData + ": " + ex.Message);
+                        ret = false;
                         for (int i = 0; i < _mw.ServerRepoList.Length; i++)
                         {
                             var filename = System.IO.Path.GetFileName(exceptionData);
@@ -198,7 +200,7 @@ namespace Update
 
                     _webServerConfigurator.DeleteUrlAcl(_mw.SrvData, () => MovePrBar());
 
-                    var ver = _mw.ServerRepoList.FirstOrDefault(line => line.StartsWith("JCOMM Version:")).Trim().Substring("JCOMM Version:".Length);
+                    var ver = (_mw.ServerRepoList.FirstOrDefault(line => line.StartsWith("JCOMM Version:")) ?? "JCOMM Version:").Trim().Substring("JCOMM Version:".Length);
                     UpdateUninstall upd = new UpdateUninstall("Fennotra Communication Services", _mw.AppDir);
                     upd.DeleteAllUninstalls();
                     upd.UpdateVersion(ver);
@@ -275,7 +277,7 @@ namespace Update
             var jcommPath = _hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe");
             try
             {
-                string install = _mw.SrvData.UseLocalSystem ? "install --autostart" : "install  -username:" + _mw.SrvData.DomainUserName + " -password:" + _mw.SrvData.DomainUserPwd + " --autostart";
+                string install = _mw.SrvData.UseLocalSystem ? "install --autostart" : "install  -username:\"" + _mw.SrvData.DomainUserName + "\" -password:\"" + _mw.SrvData.DomainUserPwd?.Replace("\"", "\\\"") + "\" --autostart";
 
                 RunCmd(jcommPath, install, null, () => MovePrBar());
             }

@@ -33,7 +33,10 @@ namespace Fennotra.WebserverSetup.Shared.Services
         {
             // get list of Windows services
 
-            return ServiceController.GetServices().Where(s => s.ServiceName == serviceName).Any();
+            var services = ServiceController.GetServices();
+            var installed = services.Where(s => s.ServiceName == serviceName).Any();
+            Array.ForEach(services, s => s.Dispose());
+            return installed;
         }
 
         /// Returns false when the service could not be stopped
@@ -45,7 +48,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             var result = true;
             if (IsServiceInstalled(serviceName))
             {
-                ServiceController service = new ServiceController(serviceName);
+                using ServiceController service = new ServiceController(serviceName);
                 try
                 {
                     TimeSpan timeout = TimeSpan.FromMilliseconds(30000);
@@ -100,7 +103,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             var result = false;
             if (IsServiceInstalled(serviceName))
             {
-                var service = new ServiceController(serviceName);
+                using var service = new ServiceController(serviceName);
                 if (service != null)
                 {
                     // Do nothing when status is Running or StartPending

@@ -30,7 +30,10 @@ namespace Fennotra.WebserverSetup.Shared.Services
         {
             // An exact, case-sensitive comparison on ServiceName, made against a fresh list of
             // every service on each call.
-            return ServiceController.GetServices().Where(s => s.ServiceName == serviceName).Any();
+            var services = ServiceController.GetServices();
+            var installed = services.Where(s => s.ServiceName == serviceName).Any();
+            Array.ForEach(services, s => s.Dispose());
+            return installed;
         }
 
         public bool IsServiceStop(string serviceName)
@@ -39,7 +42,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             var result = true;
             if(IsServiceInstalled(serviceName))
             {
-                var jserv = new ServiceController(serviceName);
+                using var jserv = new ServiceController(serviceName);
                 try
                 {
                     var timeout = TimeSpan.FromMilliseconds(30000);
@@ -92,7 +95,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             var result = false;
             if(IsServiceInstalled(serviceName))
             {
-                var jserv = new ServiceController(serviceName);
+                using var jserv = new ServiceController(serviceName);
                 if(jserv != null)
                 {
                     // An already running or starting service is treated as success, without
