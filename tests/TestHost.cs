@@ -57,9 +57,9 @@ namespace JComm.Tests
             return Process.Start(info);
         }
 
-        public static string Run(string exe, string args)
+        public static string Run(string exe, string args, string workingDir = null)
         {
-            using (var process = Start(exe, args))
+            using (var process = Start(exe, args, workingDir))
             {
                 var output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();

@@ -39,14 +39,17 @@ namespace JComm.Tests
             File.WriteAllLines(Path.Combine(dir, VariableName.REPOFILES), new[] { "bin" + S + "new.dll", "app.txt", "Uninstall.exe", "Fennotra.WebserverSetup.Shared.dll" });
             var staging = TestHost.NewDir();
             TestHost.Write(staging, "Packages/JCOMM/bin/new.dll", "Packages/JCOMM/app.txt", "Packages/JCOMM/site.pfx", "Packages/JCOMM/key.txt",
-                "Packages/ELK/ELK/new.txt", "Packages/ELK/elk.txt", "JCOMM.jz");
+                "Packages/ELK/ELK/new.txt", "Packages/ELK/elk.txt", "Packages/Common/common.txt", "JCOMM.jz");
             TestHost.SetAppCfg("JCOMM=" + dir);
+            // Mono has no Program Files folder (""), so the shared Common folder lies under the working folder.
+            var work = TestHost.NewDir();
 
-            TestHost.Run(Path.Combine(dir, "Uninstall.exe"), "/clear_tmp \"" + staging + "\"");
+            TestHost.Run(Path.Combine(dir, "Uninstall.exe"), "/clear_tmp \"" + staging + "\"", work);
 
             Assert.Equal(new[] { "Fennotra.WebserverSetup.Shared.dll", VariableName.DEC_NAME_S, VariableName.REPOSITORY_LIST, "Uninstall.exe", "app.txt", "bin" + S + "new.dll", "Logs" + S + "keep.log" }.OrderBy(f => f),
                 TestHost.Tree(dir).Where(f => !f.EndsWith(".uninstall_clean.log")));
             Assert.False(Directory.Exists(staging));
+            Assert.True(File.Exists(Path.Combine(work, "Fennotra Software Applications", "Common", "common.txt")));
         }
 
         [Fact]

@@ -147,7 +147,7 @@ namespace Uninstall
                                 var destOtherDir = fennotraDir;
                                 if (repo.EndsWith(_hostingSystem.PathCombine(new[] { VariableName.PACKAGE_FOLDER, "Common" })))
                                 {
-                                    destOtherDir = _hostingSystem.PathCombine(new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), string.Format("\\Fennotra Software Applications\\{0}", "Common") });
+                                    destOtherDir = _hostingSystem.PathCombine(new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), string.Format("Fennotra Software Applications\\{0}", "Common") });
                                     _directoryFileAccessService.GrantDirAccess(destOtherDir, FileSystemRights.ReadAndExecute);
                                 }
 

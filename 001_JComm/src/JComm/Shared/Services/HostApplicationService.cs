@@ -72,7 +72,7 @@ namespace JComm.Shared.Services
                 failedPackageDir = package;
                 var destDir = appDir;
                 if (_hostingSystem.GetFileName(package) == "Common")
-                    destDir = _hostingSystem.PathCombine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "\\Fennotra Software Applications\\Common");
+                    destDir = _hostingSystem.PathCombine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Fennotra Software Applications\\Common");
                 _hostingSystem.CreateDirectory(destDir);
                 foreach (var dir in _hostingSystem.GetDirectories(package))
                 {

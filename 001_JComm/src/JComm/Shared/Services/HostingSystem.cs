@@ -18,14 +18,9 @@ namespace JComm.Shared.Services
             return path == null || Path.DirectorySeparatorChar == '\\' ? path : path.Replace('\\', Path.DirectorySeparatorChar);
         }
 
-        /// <summary>
-        /// A later part that starts with '\' is joined to the parts before it instead of being
-        /// taken as a root, e.g. "C:\Program Files" and "\Common" give "C:\Program Files\Common".
-        /// </summary>
         public string PathCombine(params string[] paths)
         {
-            var parts = paths.Select((p, i) => i == 0 ? Native(p) : Native(p.TrimStart('\\'))).ToArray();
-            return Path.Combine(parts);
+            return Path.Combine(paths.Select(Native).ToArray());
         }
 
         public string PathCombine(string path1, string path2)
