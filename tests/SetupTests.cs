@@ -41,7 +41,7 @@ namespace JComm.Tests
             Directory.CreateDirectory(appDir);
             File.WriteAllBytes(Path.Combine(appDir, VariableName.DEC_NAME_S), (byte[])payload.GetObject("_7zDec"));
             File.WriteAllBytes(Path.Combine(tmp, "Packages.jz"), (byte[])payload.GetObject("Packages"));
-            var srvData = new ServiceDataConfig { AccountCode = "A1", DBServer = "db", DomainUserName = "DOM\\svc", DomainUserPwd = "pw" };
+            var srvData = new ServiceDataConfig { AccountCode = "A1", DBServer = "db", DomainUserName = "DOM\\svc", DomainUserPwd = "p w\\" };
             var log = new Shared.Services.Log.Log(Hosting, Files, Path.Combine(root, "install.log"));
             var cmd = new HostCmdExecuter(log);
             var configuration = NewConfiguration(log);
@@ -54,12 +54,12 @@ namespace JComm.Tests
             configuration.UpdateServiceDataConfigAsync(srvData, dataCfg, null).Wait();
             configuration.RegisterApplicationFolder(appCfg, appDir);
             var jcommPath = Path.Combine(appDir, VariableName.APP_FILE_EXE);
-            Assert.ThrowsAny<Exception>(() => cmd.Execute(jcommPath, "install  -username:\"" + srvData.DomainUserName + "\" -password:\"" + srvData.DomainUserPwd?.Replace("\"", "\\\"") + "\" --autostart", null));
+            Assert.ThrowsAny<Exception>(() => cmd.Execute(jcommPath, "install  -username:" + HostCmdExecuter.QuoteArgument(srvData.DomainUserName) + " -password:" + HostCmdExecuter.QuoteArgument(srvData.DomainUserPwd) + " --autostart", null));
 
             Assert.Equal(new[] { VariableName.DEC_NAME_S, "Fennotra.WebserverSetup.Shared.dll", "Fennotra.WebserverSetup.Shared.dll.config", "Uninstall.exe", "Uninstall.exe.config", "Update.exe", "Update.exe.config" }, TestHost.Tree(appDir));
             Assert.Equal("DOM\\svc", configuration.GetServiceDataConfig(dataCfg).DomainUserName);
             Assert.Equal(new[] { "OTHER=C:\\Other", "JCOMM=" + appDir }, File.ReadAllLines(appCfg));
-            Assert.Contains("Execute: " + jcommPath + " install  -username:\"DOM\\svc\" -password:\"pw\" --autostart", File.ReadAllText(log.LogFileName));
+            Assert.Contains("Execute: " + jcommPath + " install  -username:\"DOM\\svc\" -password:\"p w\\\\\" --autostart", File.ReadAllText(log.LogFileName));
         }
 
         [Fact]

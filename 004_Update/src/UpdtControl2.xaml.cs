@@ -279,7 +279,7 @@ namespace Update
 
             try
             {
-                RunCmd(winServiceFile, "install  -username:\"" + _mw.SrvData.DomainUserName + "\" -password:\"" + _mw.SrvData.DomainUserPwd?.Replace("\"", "\\\"") + "\" --autostart", null, () =>
+                RunCmd(winServiceFile, "install  -username:" + HostCmdExecuter.QuoteArgument(_mw.SrvData.DomainUserName) + " -password:" + HostCmdExecuter.QuoteArgument(_mw.SrvData.DomainUserPwd) + " --autostart", null, () =>
                 {
                     MovePrBar();
                 });

@@ -107,7 +107,7 @@ namespace Setup
         {
             try
             {
-                string install = _mw.SrvData.UseLocalSystem ? "install --autostart" : "install  -username:\"" + _mw.SrvData.DomainUserName + "\" -password:\"" + _mw.SrvData.DomainUserPwd?.Replace("\"", "\\\"") + "\" --autostart";
+                string install = _mw.SrvData.UseLocalSystem ? "install --autostart" : "install  -username:" + HostCmdExecuter.QuoteArgument(_mw.SrvData.DomainUserName) + " -password:" + HostCmdExecuter.QuoteArgument(_mw.SrvData.DomainUserPwd) + " --autostart";
                 _hostCmdExecuter.Execute(jcommPath, install, null, MovePrBar, MovePrBar);
                 _hostCmdExecuter.Execute(jcommPath, "start", null, MovePrBar, MovePrBar);
             }

@@ -277,7 +277,7 @@ namespace Update
             var jcommPath = _hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe");
             try
             {
-                string install = _mw.SrvData.UseLocalSystem ? "install --autostart" : "install  -username:\"" + _mw.SrvData.DomainUserName + "\" -password:\"" + _mw.SrvData.DomainUserPwd?.Replace("\"", "\\\"") + "\" --autostart";
+                string install = _mw.SrvData.UseLocalSystem ? "install --autostart" : "install  -username:" + HostCmdExecuter.QuoteArgument(_mw.SrvData.DomainUserName) + " -password:" + HostCmdExecuter.QuoteArgument(_mw.SrvData.DomainUserPwd) + " --autostart";
 
                 RunCmd(jcommPath, install, null, () => MovePrBar());
             }

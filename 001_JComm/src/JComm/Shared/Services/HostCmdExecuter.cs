@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Text;
+using System.Text.RegularExpressions;
 using JComm.Shared.Services.Interfaces;
 using JComm.Shared.Services.Log;
 
@@ -44,6 +45,15 @@ namespace JComm.Shared.Services
                 finished?.Invoke();
                 return process.ExitCode;
             }
+        }
+
+        /// <summary>
+        /// Quotes one value so that the started program reads it whole: a quote in it, and the
+        /// backslashes before a quote or at its end, are escaped; null gives "".
+        /// </summary>
+        public static string QuoteArgument(string value)
+        {
+            return "\"" + Regex.Replace(value ?? "", @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Value == "\"" ? "\\\"" : "")) + "\"";
         }
     }
 }
