@@ -54,6 +54,9 @@ namespace Update.WinServiceHelper
         string databaseName,
         uint dwAccess);
 
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool CloseServiceHandle(IntPtr hSCObject);
+
         #region Change the state of a service -----------------------------------
 
         /// <summary>
@@ -102,6 +105,7 @@ namespace Update.WinServiceHelper
         /// </summary>
         private static bool ChangeServiceAccountInfo_Win32(string serviceName, string username, string password)
         {
+            IntPtr sc_hndl = IntPtr.Zero, svc_hndl = IntPtr.Zero;
             try
             {
        
@@ -109,13 +113,13 @@ namespace Update.WinServiceHelper
 
                 // A null machine and database name open the default service database on the local
                 // machine.
-                var sc_hndl = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
+                sc_hndl = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
                 if (sc_hndl == IntPtr.Zero)
                 {
                     throw new ExternalException("Open Service Manager Error");
                 }
 
-                var svc_hndl = OpenService(sc_hndl, serviceName, (SERVICE_QUERY_CONFIG | SERVICE_CHANGE_CONFIG));
+                svc_hndl = OpenService(sc_hndl, serviceName, (SERVICE_QUERY_CONFIG | SERVICE_CHANGE_CONFIG));
                 if (svc_hndl == IntPtr.Zero)
                 {
                     throw new ExternalException("Open Service Error");
@@ -145,6 +149,11 @@ namespace Update.WinServiceHelper
             {
                 _Log.Write("Win 32 Service account information changed with error:" + ex.ToString());
                 return false;
+            }
+            finally
+            {
+                if (svc_hndl != IntPtr.Zero) CloseServiceHandle(svc_hndl);
+                if (sc_hndl != IntPtr.Zero) CloseServiceHandle(sc_hndl);
             }
         }
 
