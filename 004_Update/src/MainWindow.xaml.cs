@@ -50,7 +50,7 @@ namespace Update
             _hostingSystem = new HostingSystem();
             _fileOperation = new FileOperation();
 
-            AppDir = GetInstalationDir();
+            AppDir = GetInstallationDir();
 
             var logDir = _hostingSystem.PathCombine(AppDir, "Logs");
             _hostingSystem.CreateDirectory(logDir);
@@ -63,7 +63,7 @@ namespace Update
             _userAccountService = new UserAccountService(Log);
 
             _configurationService = new ConfigurationService(_hostingSystem, _fileOperation, SerializerFactory.Create(), _userAccountService);
-            SrvData = GetSvrData();
+            SrvData = GetSrvData();
 
             string[] arguments = Environment.GetCommandLineArgs();
             AutoUpdate = arguments != null && arguments.Length > 1 && arguments[1] == "/auto";
@@ -259,7 +259,7 @@ namespace Update
             NextStep();
         }
 
-        private string GetInstalationDir()
+        private string GetInstallationDir()
         {
             string retv = null;
             var filePath = _hostingSystem.PathCombine(programData, "Fennotra Software\\Applications.cfg");
@@ -302,7 +302,7 @@ namespace Update
             }
         }
 
-        private ServiceDataConfig GetSvrData()
+        private ServiceDataConfig GetSrvData()
         {
             var datjson = _hostingSystem.PathCombine(programData, "Fennotra Software\\JCOMM\\JCOMMServiceData.json");
             return _configurationService.GetServiceDataConfig(datjson);

@@ -95,7 +95,7 @@ namespace Update
             {
                 if (updateList.Any(t => t.Contains("JCOMM")))
                 {
-                    _windowServiceHelper.IsServiceStop(JComm.Setup.Shared.Properties.Settings.Default.JCOMMServiceName);
+                    _windowServiceHelper.StopService(JComm.Setup.Shared.Properties.Settings.Default.JCOMMServiceName);
 
                     var cversion = _mw.LocalRepoList.FirstOrDefault(t => t.Contains("Version:"));
                     var sversion = _mw.ServerRepoList.FirstOrDefault(t => t.Contains("Version:"));

@@ -220,7 +220,7 @@ namespace Uninstall
                         // Final Housekeeping
                         try
                         {
-                            // Remove terporary folder
+                            // Remove temporary folder
                             if (_hostingSystem.DirectoryExists(oldFilesFolder))
                                 _hostingSystem.DeleteDirectory(oldFilesFolder, true);
                         }
@@ -335,7 +335,7 @@ namespace Uninstall
                     // warning is logged and the rest of the uninstall goes on.
                     try
                     {
-                        // Use short name because of space/blank chare
+                        // Use short name because of space/blank chars
                         string longPath = _hostingSystem.PathCombine(new[] { fennotraDir, "Uninstall.exe" });
                         // If no short name can be obtained, the long path is used; it is quoted either way.
                         string shortPath = GetShortPathName(longPath);
@@ -417,7 +417,7 @@ namespace Uninstall
             {
                 var windowServiceService = new WindowServiceHelper(_log, new HostCmdExecuter(_log));
                 // The result is ignored, so "uninstall" is run even when stopping failed.
-                windowServiceService.IsServiceStop(JComm.Setup.Shared.Properties.Settings.Default.JCOMMServiceName);
+                windowServiceService.StopService(JComm.Setup.Shared.Properties.Settings.Default.JCOMMServiceName);
             }
             catch (Exception ex)
             {

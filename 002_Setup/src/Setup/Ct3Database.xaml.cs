@@ -11,12 +11,12 @@ namespace Setup
     /// <summary>
     /// The database page. The connection test reads the account code from the
     /// FennotraConstructionDM database, with SQL Server authentication when the box is ticked and
-    /// else with Windows authentication as the domain user. ButtonIsVisable is raised after each
+    /// else with Windows authentication as the domain user. ButtonIsVisible is raised after each
     /// test and each change of the box; what is typed goes into SrvData when the page is left.
     /// </summary>
     public partial class Ct3Database : UserControl
     {
-        public event EventHandler ButtonIsVisable;
+        public event EventHandler ButtonIsVisible;
 
         public bool IsConnected;
         public string DomainUserName { get; set; }
@@ -42,7 +42,7 @@ namespace Setup
         {
             IsConnected = false;
             lblDBError.Visibility = Visibility.Hidden;
-            ButtonIsVisable?.Invoke(this, EventArgs.Empty);
+            ButtonIsVisible?.Invoke(this, EventArgs.Empty);
         }
 
         private void btnTestDbCon_Click(object sender, RoutedEventArgs e)
@@ -62,7 +62,7 @@ namespace Setup
                 lblDBError.Content = ex.Message;
                 lblDBError.Visibility = Visibility.Visible;
             }
-            ButtonIsVisable?.Invoke(this, EventArgs.Empty);
+            ButtonIsVisible?.Invoke(this, EventArgs.Empty);
         }
 
         private void Page_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)

@@ -23,7 +23,7 @@ namespace Setup
             srvData.AccountCode = txtAccountCode.Text;
             srvData.WebServerAdminEmail = txtAdminEmail.Text;
             int.TryParse(txtTCPPort.Text, out int tcpPort);
-            srvData.TcpPortNumber = tcpPort == 0 ? VariableName.DEFAULT_TPC_PORT : tcpPort;
+            srvData.TcpPortNumber = tcpPort == 0 ? VariableName.DEFAULT_TCP_PORT : tcpPort;
             int.TryParse(txtHttpsPort.Text, out int httpsPort);
             srvData.HttpsPortNumber = httpsPort == 0 ? VariableName.DEFAULT_HTTPS_PORT : httpsPort;
             srvData.SslCertificate = txtSSLCertificate.Text;

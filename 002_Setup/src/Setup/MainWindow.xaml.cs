@@ -59,7 +59,7 @@ namespace Setup
         private readonly IHostingSystem _hostingSystem;
         private readonly IFileOperation _fileOperation;
         private readonly IConfigurationService _configurationService;
-        private readonly IUIValidation _uIValidation;  
+        private readonly IUIValidation _uiValidation;  
        
         public MainWindow()
         {
@@ -79,7 +79,7 @@ namespace Setup
            // The configuration service is what reads the saved settings file. The validation
            // helper gets its own HostingSystem instance rather than the shared field.
            this._configurationService = new ConfigurationService(_hostingSystem, _fileOperation, SerializerFactory.Create(), new UserAccountService(Log));
-            this._uIValidation = new UIValidation(new HostingSystem(), Log);
+            this._uiValidation = new UIValidation(new HostingSystem(), Log);
 
             // A one-millisecond timer defers all initialisation until after the window is shown,
             // and the tick runs on the UI thread. The timer is stopped first so the tick runs only
@@ -161,7 +161,7 @@ namespace Setup
 
                 }
 
-                // Set default values to text boxes, now the foder page works use this way
+                // Set default values to text boxes, now the folder page works use this way
                 ct2Directory.Init(this);
 
               
@@ -441,7 +441,7 @@ namespace Setup
 
                 HideAllControls();
 
-                // Daabase credentials
+                // Database credentials
                 this.ct3Database.Visibility = Visibility.Visible;
                 lblHeader.Content = "Database Info";
                 
@@ -460,7 +460,7 @@ namespace Setup
 
                 // On each page event, Next is enabled after a successful test or when SQL
                 // credentials are not used. The test button is offered only while neither holds.
-                ct3Database.ButtonIsVisable += (ctDb, args) =>
+                ct3Database.ButtonIsVisible += (ctDb, args) =>
                 {
                     var controlDb = ctDb as Ct3Database;
                     if (controlDb.IsConnected || (controlDb.cbxDbCredential.IsChecked.HasValue && !controlDb.cbxDbCredential.IsChecked.Value))
@@ -571,7 +571,7 @@ namespace Setup
                 this.ct8ProvidexDataFolder.IsAuthenticatedDomainUser = this.Ct4WindowsAccount.cbxLocalSystem.IsChecked == true;
                 this.ct8ProvidexDataFolder.lblUserValid.Text = "Please enter your Fennotra_application_path\\gjcwin";
                 btnNext.IsEnabled = this.ct8ProvidexDataFolder.IsAuthenticatedDomainUser &&
-                                       _uIValidation.IsFennotraDirectory(this.ct8ProvidexDataFolder.txtPVXDataDir.Text);
+                                       _uiValidation.IsFennotraDirectory(this.ct8ProvidexDataFolder.txtPVXDataDir.Text);
                 this.ct8ProvidexDataFolder.btnAccessTest.IsEnabled = !this.ct8ProvidexDataFolder.IsAuthenticatedDomainUser;
                 // On each page event, authentication is recomputed, now also counting a domain
                 // user that has passed its test. Next follows the same rule, and the access test
@@ -581,7 +581,7 @@ namespace Setup
                     var control = ctAppDataFolder as Ct8ProvidexDataFolder;
                     if (control == null) return;
                     control.IsAuthenticatedDomainUser = this.Ct4WindowsAccount.cbxLocalSystem.IsChecked == true || this.Ct4WindowsAccount.IsAuthenticatedDomainUser;
-                    btnNext.IsEnabled = control.IsAuthenticatedDomainUser && _uIValidation.IsFennotraDirectory(control.txtPVXDataDir.Text);
+                    btnNext.IsEnabled = control.IsAuthenticatedDomainUser && _uiValidation.IsFennotraDirectory(control.txtPVXDataDir.Text);
                     this.ct8ProvidexDataFolder.btnAccessTest.IsEnabled = !control.IsAuthenticatedDomainUser;
                 };
                 ++_ucCounter;
@@ -644,9 +644,9 @@ namespace Setup
         /// <summary>
         /// Only ever shows Next: true makes it visible, and false leaves it as it is.
         /// </summary>
-        public void DisableNextBtn(bool isVisable)
+        public void ShowNextBtn(bool isVisible)
         {
-            if(isVisable)
+            if(isVisible)
                 btnNext.Visibility = Visibility.Visible;
         }
 
@@ -724,7 +724,7 @@ namespace Setup
 
                     HideAllControls();
 
-                    // Daabase credentials
+                    // Database credentials
                     this.ct3Database.Visibility = Visibility.Visible;
                     lblHeader.Content = "Database Info";
 

@@ -115,7 +115,7 @@ namespace Update
         #endregion
 
         /// <summary>
-        /// main window consutructor
+        /// main window constructor
         /// </summary>
         public MainWindow()
         {
@@ -123,11 +123,11 @@ namespace Update
 
             _hostingSystem = new HostingSystem();
             _fileOperation = new FileOperation();
-            // programData must be set before GetInstalationDir runs, because that method combines
+            // programData must be set before GetInstallationDir runs, because that method combines
             // it with APPLICATIONCFGPATH; _hostingSystem must exist even earlier for the same
             // reason.
             programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            AppDir = GetInstalationDir();
+            AppDir = GetInstallationDir();
             var logDir = _hostingSystem.PathCombine(AppDir, "Logs");
             _hostingSystem.CreateDirectory(logDir);
             // The log name is the current date in yyyyMMdd form, a dot, and UPDATE_LOGFILE_KEY, so
@@ -143,7 +143,7 @@ namespace Update
 
             // SrvData has to be loaded before _accountInfoService is built below, since its
             // AccountCode is passed to that service.
-            SrvData = GetSvrData();
+            SrvData = GetSrvData();
 
             // Only the first argument is checked, so the three modes exclude each other: "/auto"
             // sets AutoUpdate, "/init" sets IsInit and "/restart" sets IsRestarted; no argument
@@ -414,10 +414,10 @@ namespace Update
             }
         }
         /// <summary>
-        /// get intalation directory
+        /// get installation directory
         /// </summary>
         /// <returns></returns>
-        private string GetInstalationDir()
+        private string GetInstallationDir()
         {
             // get installation folder
             string folder = null;
@@ -487,7 +487,7 @@ namespace Update
         /// get service data
         /// </summary>
         /// <returns></returns>
-        private ServiceDataConfig GetSvrData()
+        private ServiceDataConfig GetSrvData()
         {
             var path = _hostingSystem.PathCombine(programData, VariableName.DATACFGPATH);
             return _configurationService.GetServiceDataConfig(path);

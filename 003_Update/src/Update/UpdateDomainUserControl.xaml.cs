@@ -36,7 +36,7 @@ namespace Update
         /// </summary>
         public bool IsAuthenticatedDomainUser;
 
-        private readonly BrushConverter _bruchConverter;
+        private readonly BrushConverter _brushConverter;
 
         private ILog _log;
 
@@ -46,7 +46,7 @@ namespace Update
         {
             InitializeComponent();
             IsAuthenticatedDomainUser = false;
-            _bruchConverter = new BrushConverter();
+            _brushConverter = new BrushConverter();
         }
 
         public void Init(MainWindow mw)
@@ -134,7 +134,7 @@ namespace Update
             lblUserValid.Text = lblUserValidContent;
 
             if (!string.IsNullOrEmpty(lblUserValidForeground))
-                lblUserValid.Foreground = (Brush)_bruchConverter.ConvertFromString(lblUserValidForeground);
+                lblUserValid.Foreground = (Brush)_brushConverter.ConvertFromString(lblUserValidForeground);
 
             if (ButtonIsVisible != null)
                 ButtonIsVisible.Invoke(this, EventArgs.Empty);

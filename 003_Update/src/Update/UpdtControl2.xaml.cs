@@ -85,7 +85,7 @@ namespace Update
             var jcommExePath = _hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe");
             if (updateList.Any())
             {
-                _windowServiceHelper.IsServiceStop(Settings.Default.JCOMMServiceName);
+                _windowServiceHelper.StopService(Settings.Default.JCOMMServiceName);
 
                 if (updateList.Any(t => t.Contains("JCOMM")))
                 {

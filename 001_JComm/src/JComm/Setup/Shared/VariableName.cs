@@ -7,7 +7,7 @@ namespace JComm.Setup.Shared
     public static class VariableName
     {
         public const int DEFAULT_HTTPS_PORT = 8484;
-        public const int DEFAULT_TPC_PORT = 8351;
+        public const int DEFAULT_TCP_PORT = 8351;
 
         public const string APPLICATION = "JCOMM";
         public const string EmailBodyContentTemplate = "EmailBodyContent.txt";
@@ -86,7 +86,7 @@ namespace JComm.Setup.Shared
             public const string NotValidateAccount = "account name or password isn't correct";
         }
 
-        //EventVeiwer
+        //EventViewer
         public const string EVENT_VIEWER_SOURCE = "JCommService/Installer";
         /// <summary>
         /// Event log name and source used when stopping or uninstalling the service fails.

@@ -13,7 +13,7 @@ namespace JComm.Setup.Shared
     public static class VariableName
     {
         public const int DEFAULT_HTTPS_PORT = 8484;
-        public const int DEFAULT_TPC_PORT = 8351;
+        public const int DEFAULT_TCP_PORT = 8351;
         public const string APPLICATION = "JCOMM";
         public const string DISPLAY_NAME = "Fennotra Communication Services";
         public const string FILEBEATSERVICE = "fennotra.filebeat";

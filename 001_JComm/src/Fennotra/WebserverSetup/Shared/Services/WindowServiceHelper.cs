@@ -40,7 +40,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
         }
 
         /// Returns false when the service could not be stopped
-        public bool IsServiceStop(string serviceName)
+        public bool StopService(string serviceName)
         {
             // Returns true when the service is not installed or already stopped. Otherwise it
             // waits up to 30 s. If the service is still not stopped, processes with the same name

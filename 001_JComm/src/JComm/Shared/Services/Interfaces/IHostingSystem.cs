@@ -61,7 +61,7 @@ namespace JComm.Shared.Services.Interfaces
     public interface IWindowServiceHelper
     {
         bool IsServiceInstalled(string serviceName);
-        bool IsServiceStop(string serviceName);
+        bool StopService(string serviceName);
         bool StartService(string serviceName);
     }
 }

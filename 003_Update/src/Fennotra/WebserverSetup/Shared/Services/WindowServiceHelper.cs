@@ -36,7 +36,7 @@ namespace Fennotra.WebserverSetup.Shared.Services
             return installed;
         }
 
-        public bool IsServiceStop(string serviceName)
+        public bool StopService(string serviceName)
         {
             // Starts as true, so a service that is not installed counts as stopped.
             var result = true;
