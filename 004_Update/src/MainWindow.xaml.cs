@@ -118,9 +118,9 @@ namespace Update
                         updtControl1.lblText2.Visibility = Visibility.Hidden;
                         updtControl1.lblText1.Visibility = Visibility.Hidden;
                         btnNext.IsEnabled = false;
-                        updateDomainUserControl.ButtonIsVisible += (ctDb, argums) =>
+                        updateDomainUserControl.ButtonIsVisible += (ctDomainUser, e) =>
                         {
-                            var ctUcDomainUser = ctDb as UpdateDomainUserControl;
+                            var ctUcDomainUser = ctDomainUser as UpdateDomainUserControl;
                             if (ctUcDomainUser.IsAuthenticatedDomainUser)
                             {
                                 btnNext.IsEnabled = true;
@@ -261,22 +261,22 @@ namespace Update
 
         private string GetInstallationDir()
         {
-            string retv = null;
+            string folder = null;
             var filePath = _hostingSystem.PathCombine(programData, "Fennotra Software\\Applications.cfg");
             if (File.Exists(filePath) && File.Exists(filePath))
             {
                 string[] lines = File.ReadAllLines(filePath);
                 foreach (var line in lines)
                 {
-                    var lv = line.Split(new[] { '=' }, 2);
-                    if (lv.Count() > 1 && lv[0].Trim() == "JCOMM")
+                    var param = line.Split(new[] { '=' }, 2);
+                    if (param.Count() > 1 && param[0].Trim() == "JCOMM")
                     {
-                        retv = lv[1].Trim();
+                        folder = param[1].Trim();
                         break;
                     }
                 }
             }
-            return retv;
+            return folder;
         }
 
         private void DeleteOldLogFiles()
@@ -288,11 +288,11 @@ namespace Update
                 if (_hostingSystem.DirectoryExists(logDir))
                 {
                     var dirInfo = _hostingSystem.GetDirectoryInformation(logDir);
-                    List<FileInfo> lstInfoFiles = _hostingSystem.GetFiles(dirInfo).Where(p => p.CreationTime < _hostingSystem.GetDateTimeNow().AddDays(-90) || p.LastWriteTime < _hostingSystem.GetDateTimeNow().AddDays(-90)).ToList();
-                    if (lstInfoFiles.Any())
+                    List<FileInfo> files = _hostingSystem.GetFiles(dirInfo).Where(p => p.CreationTime < _hostingSystem.GetDateTimeNow().AddDays(-90) || p.LastWriteTime < _hostingSystem.GetDateTimeNow().AddDays(-90)).ToList();
+                    if (files.Any())
                     {
                         FileOperation fileOperation = new FileOperation();
-                        lstInfoFiles.ForEach(f => _ = fileOperation.FileDelete(f.FullName));
+                        files.ForEach(f => _ = fileOperation.FileDelete(f.FullName));
                     }
                 }
             }
@@ -304,8 +304,8 @@ namespace Update
 
         private ServiceDataConfig GetSrvData()
         {
-            var datjson = _hostingSystem.PathCombine(programData, "Fennotra Software\\JCOMM\\JCOMMServiceData.json");
-            return _configurationService.GetServiceDataConfig(datjson);
+            var path = _hostingSystem.PathCombine(programData, "Fennotra Software\\JCOMM\\JCOMMServiceData.json");
+            return _configurationService.GetServiceDataConfig(path);
         }
 
         private void NextStep()
@@ -365,8 +365,8 @@ namespace Update
             string removeExe = _hostingSystem.PathCombine(AppDir, "Uninstall.exe");
             if (_fileOperation.FileExists(removeExe))
             {
-                var arg1 = IsRestarted ? "/restart" : "";
-                var args = "/clear_tmp \"" + TmpDir + "\" " + arg1;
+                var strRestart = IsRestarted ? "/restart" : "";
+                var args = "/clear_tmp \"" + TmpDir + "\" " + strRestart;
                 Log.Write("starting Uninstall.exe " + args);
                 _hostingSystem.StartProcessHidden(removeExe, args, AppDir);
             }

@@ -97,14 +97,14 @@ namespace Update
                 {
                     _windowServiceHelper.StopService(JComm.Setup.Shared.Properties.Settings.Default.JCOMMServiceName);
 
-                    var cversion = _mw.LocalRepoList.FirstOrDefault(t => t.Contains("Version:"));
-                    var sversion = _mw.ServerRepoList.FirstOrDefault(t => t.Contains("Version:"));
+                    var localVersion = _mw.LocalRepoList.FirstOrDefault(t => t.Contains("Version:"));
+                    var serverVersion = _mw.ServerRepoList.FirstOrDefault(t => t.Contains("Version:"));
 
-                    cversion = string.IsNullOrEmpty(cversion) ? "Unknown" : cversion;
-                    sversion = string.IsNullOrEmpty(sversion) ? "Undefined" : sversion;
+                    localVersion = string.IsNullOrEmpty(localVersion) ? "Unknown" : localVersion;
+                    serverVersion = string.IsNullOrEmpty(serverVersion) ? "Undefined" : serverVersion;
 
                     updateJcommService = true;
-                    _log.Write($"Updating from '{cversion}' to '{sversion}'.");
+                    _log.Write($"Updating from '{localVersion}' to '{serverVersion}'.");
                 }
 
                 Helper.Win32APIDllWrapper.SetDllDirectory(_mw.AppDir);
@@ -132,10 +132,10 @@ namespace Update
                         RunCmd(winServiceFile, "stop", null, null);
                     }
 
-                    string subDirectory = string.Empty;
+                    string failedPackageDir = string.Empty;
                     try
                     {
-                        res = _hostApplicationService.MovePackagesFromTempToApplicationFolder(tmpDir, _mw.AppDir, () => MovePrBar(), out subDirectory, false);
+                        res = _hostApplicationService.MovePackagesFromTempToApplicationFolder(tmpDir, _mw.AppDir, () => MovePrBar(), out failedPackageDir, false);
 
                         // uninstall jcomm svc
                         if (updateJcommService && res && _windowServiceHelper.IsServiceInstalled(JComm.Setup.Shared.Properties.Settings.Default.JCOMMServiceName) && _fileOperation.FileExists(winServiceFile))
@@ -145,18 +145,18 @@ namespace Update
                     }
                     catch (Exception ex)
                     {
-                        _log.Write("Error moving packages from " + subDirectory + ": " + ex.Message);
+                        _log.Write("Error moving packages from " + failedPackageDir + ": " + ex.Message);
                         res = false;
-                        for (int up = 0; up < _mw.ServerRepoList.Length; up++)
+                        for (int i = 0; i < _mw.ServerRepoList.Length; i++)
                         {
-                            string subDir = Path.GetFileName(subDirectory);
-                            if (_mw.ServerRepoList[up].StartsWith(subDir + ".jz|"))
+                            string packageName = Path.GetFileName(failedPackageDir);
+                            if (_mw.ServerRepoList[i].StartsWith(packageName + ".jz|"))
                             {
-                                _mw.ServerRepoList[up] = "";
+                                _mw.ServerRepoList[i] = "";
                             }
-                            else if (_mw.ServerRepoList[up].StartsWith("Version:"))
+                            else if (_mw.ServerRepoList[i].StartsWith("Version:"))
                             {
-                                _mw.ServerRepoList[up] = "Version: corrupted.";
+                                _mw.ServerRepoList[i] = "Version: corrupted.";
                             }
                         }
                     }
@@ -225,10 +225,10 @@ namespace Update
 
             if (allProcesses != null && exeName.Any())
             {
-                foreach (var prc in allProcesses)
+                foreach (var process in allProcesses)
                 {
                     _log.Write($"{nameof(DeleteProcess)}: {exeName}");
-                    prc.Kill();
+                    process.Kill();
                     _log.Write($"{nameof(DeleteProcess)}: {exeName} - Done.");
                 }
             }

@@ -376,18 +376,18 @@ namespace Uninstall
             {
                 var repoTxt = _fileOperation.ReadAllLines(repoListFile).FirstOrDefault(t => t.ToUpper().StartsWith(VariableName.UTILS_SEARCH_FILTER.ToUpper()));
 
-                var tmprepowfile = _fileOperation.ReadAllLines(tmprepoListFile).ToList();
-                var repofile = _fileOperation.ReadAllLines(repoListFile).ToList();
+                var tmpRepoLines = _fileOperation.ReadAllLines(tmprepoListFile).ToList();
+                var repoLines = _fileOperation.ReadAllLines(repoListFile).ToList();
 
-                var utilsRowIndex = repofile.FindIndex(a => a.ToUpper().StartsWith(VariableName.UTILS_SEARCH_FILTER.ToUpper()));
-                var tmputilsRowIndex = tmprepowfile.FindIndex(a => a.ToUpper().StartsWith(VariableName.UTILS_SEARCH_FILTER.ToUpper()));
+                var utilsRowIndex = repoLines.FindIndex(a => a.ToUpper().StartsWith(VariableName.UTILS_SEARCH_FILTER.ToUpper()));
+                var tmputilsRowIndex = tmpRepoLines.FindIndex(a => a.ToUpper().StartsWith(VariableName.UTILS_SEARCH_FILTER.ToUpper()));
 
                 if (utilsRowIndex > -1 && tmputilsRowIndex > -1 && !string.IsNullOrEmpty(repoTxt))
                 {
-                    tmprepowfile[tmputilsRowIndex] = repoTxt;
+                    tmpRepoLines[tmputilsRowIndex] = repoTxt;
                     if (_fileOperation.FileExists(repoListFile))
                         _fileOperation.FileDelete(repoListFile);
-                    _fileOperation.WriteToFile(repoListFile, tmprepowfile);
+                    _fileOperation.WriteToFile(repoListFile, tmpRepoLines);
                 }
             }
             else if (_fileOperation.FileExists(repoListFile))

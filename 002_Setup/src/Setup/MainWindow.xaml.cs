@@ -510,9 +510,9 @@ namespace Setup
 
                 // The same rule is re-evaluated whenever the page raises this event, switching
                 // Next and the domain test button.
-                this.Ct4WindowsAccount.ButtonIsVisible += (ctDigio, args) =>
+                this.Ct4WindowsAccount.ButtonIsVisible += (ctAccount, args) =>
                 {
-                    if ((ctDigio as Ct4WindowsAccount).IsAuthenticatedDomainUser || this.Ct4WindowsAccount.cbxLocalSystem.IsChecked == true)
+                    if ((ctAccount as Ct4WindowsAccount).IsAuthenticatedDomainUser || this.Ct4WindowsAccount.cbxLocalSystem.IsChecked == true)
                     {
                         btnNext.IsEnabled = true;
                         this.Ct4WindowsAccount.btnTestDomainUser.IsEnabled = false; 

@@ -158,11 +158,11 @@ namespace Update
             // The timer's first tick runs after the constructor returns and the dispatcher starts,
             // so the window can appear before the slow setup below begins; it stops itself on that
             // tick and therefore runs exactly once.
-            var restartTime = new DispatcherTimer();
-            restartTime.Interval = TimeSpan.FromMilliseconds(1);
-            restartTime.Tick += async (ob, ev) =>
+            var delayTimer = new DispatcherTimer();
+            delayTimer.Interval = TimeSpan.FromMilliseconds(1);
+            delayTimer.Tick += async (ob, ev) =>
             {
-                restartTime.Stop();
+                delayTimer.Stop();
                 // Flushes pending background-priority dispatcher work so the window is drawn
                 // before the controls are initialised.
                 DoEvents();
@@ -223,7 +223,7 @@ namespace Update
                 // first Next click.
                 StartUpdate();
             };
-            restartTime.Start();
+            delayTimer.Start();
         }
         /// <summary>
         /// start update
@@ -519,9 +519,9 @@ namespace Update
                 // Each time the account control raises ButtonIsVisible, Next and the test button
                 // are set to opposite states depending on authentication or the local system
                 // choice.
-                updateDomainUserControl.ButtonIsVisible += (ctDb, argums) =>
+                updateDomainUserControl.ButtonIsVisible += (ctDomainUser, e) =>
                 {
-                    if (ctDb is UpdateDomainUserControl udc)
+                    if (ctDomainUser is UpdateDomainUserControl udc)
                     {
                         if (udc.IsAuthenticatedDomainUser || (udc.cbxLocalSystem.IsChecked.HasValue && udc.cbxLocalSystem.IsChecked.Value) == true)
                         {
@@ -621,10 +621,10 @@ namespace Update
             if (_fileOperation.FileExists(uninst))
             {
                 
-                var srtRestart = IsRestarted ? "/restart" : "";
+                var strRestart = IsRestarted ? "/restart" : "";
                 // Example: with TmpDir "X" and a /restart run the arguments are /clear_tmp "X"
                 // /restart; other runs omit /restart and leave a trailing space.
-                var prm = "/clear_tmp \"" + TmpDir + "\" " + srtRestart;
+                var prm = "/clear_tmp \"" + TmpDir + "\" " + strRestart;
                 Log.Write("starting Uninstall.exe " + prm);
                 _hostingSystem.StartProcessHidden(uninst, prm, AppDir);
             }

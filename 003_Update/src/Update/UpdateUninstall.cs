@@ -20,7 +20,7 @@ namespace Update
         /// A path relative to a hive root; entry paths are built by appending a backslash and a
         /// subkey name.
         /// </summary>
-        private const string CRegistryGloAppKeyBrowse = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
+        private const string CRegistryUninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
 
         private const string KRegVersionKey = "DisplayVersion";
         private const string KRegDisplayIconKey = "DisplayIcon";
@@ -30,7 +30,7 @@ namespace Update
         private const string KRegModifyPathKey = "ModifyPath";
         private const string KPublisherKey = "Publisher";
         private const string KRegUninstallStringKey = "UninstallString";
-        private const string KRegVersionCalcSizeSoftware = "EstimatedSize";
+        private const string KRegEstimatedSizeKey = "EstimatedSize";
 
         /// <summary>
         /// Used both as the subkey name written by UpdateVersion and as the DisplayName value
@@ -80,27 +80,27 @@ namespace Update
             if (hKey == null)
                 return result;
 
-            using RegistryKey hGloAppKeyBrowse = hKey.OpenSubKey(CRegistryGloAppKeyBrowse);
+            using RegistryKey hUninstallKey = hKey.OpenSubKey(CRegistryUninstallKey);
 
-            if (hGloAppKeyBrowse == null)
+            if (hUninstallKey == null)
                 return result;
 
-            string[] keys = hGloAppKeyBrowse.GetSubKeyNames();
+            string[] keys = hUninstallKey.GetSubKeyNames();
 
             if (keys == null)
                 return result;
 
             foreach (var key in keys)
             {
-                var KeyCRegistryGloAppKeyBrowse = CRegistryGloAppKeyBrowse + "\\" + key;
-                using RegistryKey hGloAppKeyBrowseNext = hKey.OpenSubKey(KeyCRegistryGloAppKeyBrowse);
+                var productKeyPath = CRegistryUninstallKey + "\\" + key;
+                using RegistryKey hProductKey = hKey.OpenSubKey(productKeyPath);
 
-                Object name = hGloAppKeyBrowseNext.GetValue("DisplayName", "");
+                Object name = hProductKey.GetValue("DisplayName", "");
 
                 // An exact, case-sensitive match against the stored DisplayName; entries found by
                 // any other subkey name are matched too.
                 if (name as string == _displayName)
-                    result.Add(KeyCRegistryGloAppKeyBrowse);
+                    result.Add(productKeyPath);
             }
 
             return result;
@@ -110,7 +110,7 @@ namespace Update
         {
             // Size in kilobytes by integer division; e.g. 5,000,000 bytes gives 4882.
             long size = DirSize(new DirectoryInfo(_appDir)) / 1024;
-            string uninstallRegRoot = CRegistryGloAppKeyBrowse + "\\" + _displayName;
+            string uninstallRegRoot = CRegistryUninstallKey + "\\" + _displayName;
             // Opened writable so the existing-entry branch can overwrite values.
             RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(uninstallRegRoot, true);
             try
@@ -128,12 +128,12 @@ namespace Update
                     registryKey.SetValue(KRegModifyPathKey, _appDir + @"\Update.exe", RegistryValueKind.String);
                     registryKey.SetValue(KPublisherKey, "Fennotra Construction Software Inc.", RegistryValueKind.String);
                     registryKey.SetValue(KRegUninstallStringKey, _appDir + @"\Uninstall.exe", RegistryValueKind.String);
-                    registryKey.SetValue(KRegVersionCalcSizeSoftware, size, RegistryValueKind.DWord);
+                    registryKey.SetValue(KRegEstimatedSizeKey, size, RegistryValueKind.DWord);
                 }
                 else
                 {
                     registryKey.SetValue(KRegVersionKey, version, RegistryValueKind.String);
-                    registryKey.SetValue(KRegVersionCalcSizeSoftware, size, RegistryValueKind.DWord);
+                    registryKey.SetValue(KRegEstimatedSizeKey, size, RegistryValueKind.DWord);
                 }
             }
             finally
@@ -145,11 +145,11 @@ namespace Update
             DeleteUninstall(Registry.CurrentUser);
         }
 
-        private long DirSize(DirectoryInfo df)
+        private long DirSize(DirectoryInfo directory)
         {
             // Recursively sums file lengths over all subdirectories; a missing application
             // directory makes GetFiles throw.
-            return df.GetFiles().Sum(fi => fi.Length) + df.GetDirectories().Sum(di => DirSize(di));
+            return directory.GetFiles().Sum(fi => fi.Length) + directory.GetDirectories().Sum(di => DirSize(di));
         }
 
     }

@@ -64,8 +64,8 @@ namespace Update
             }
             catch (Exception ex)
             {
-                var _innerEx = ex.InnerException != null ? ex.InnerException.Message : "";
-                _log.Write("Error Uninstall " + Settings.Default.JCOMMServiceName + " WinService  : " + ex.Message + " Inner Exeption: " + _innerEx + ex.Message);
+                var innerEx = ex.InnerException != null ? ex.InnerException.Message : "";
+                _log.Write("Error Uninstall " + Settings.Default.JCOMMServiceName + " WinService  : " + ex.Message + " Inner Exeption: " + innerEx + ex.Message);
             }
         }
 
@@ -89,12 +89,12 @@ namespace Update
 
                 if (updateList.Any(t => t.Contains("JCOMM")))
                 {
-                    var filteredLocalRepoList = _mw.LocalRepoList.FirstOrDefault(t => t.Contains("Version:"));
-                    var filteredServerRepoList = _mw.ServerRepoList.FirstOrDefault(t => t.Contains("Version:"));
-                    filteredLocalRepoList = string.IsNullOrEmpty(filteredLocalRepoList) ? "Unknown" : filteredLocalRepoList;
-                    filteredServerRepoList = string.IsNullOrEmpty(filteredServerRepoList) ? "Undefined" : filteredServerRepoList;
+                    var localVersion = _mw.LocalRepoList.FirstOrDefault(t => t.Contains("Version:"));
+                    var serverVersion = _mw.ServerRepoList.FirstOrDefault(t => t.Contains("Version:"));
+                    localVersion = string.IsNullOrEmpty(localVersion) ? "Unknown" : localVersion;
+                    serverVersion = string.IsNullOrEmpty(serverVersion) ? "Undefined" : serverVersion;
                     isJcomm = true;
-                    _log.Write(string.Format("Updating from '{0}' to '{1}'.", filteredLocalRepoList, filteredServerRepoList));
+                    _log.Write(string.Format("Updating from '{0}' to '{1}'.", localVersion, serverVersion));
                 }
 
                 Win32APIDllWrapper.SetDllDirectory(_mw.AppDir);
@@ -129,14 +129,14 @@ namespace Update
 
                     System.Threading.Thread.Sleep(3000);
 
-                    var exceptionData = string.Empty;
+                    var failedPackageDir = string.Empty;
                     try
                     {
                         ret = _hostApplicationService.MovePackagesFromTempToApplicationFolder(
                             localTempDir,
                             _mw.AppDir,
                             () => MovePrBar(),
-                            out exceptionData,
+                            out failedPackageDir,
                             false);
 
                         if (isJcomm && ret && _windowServiceHelper.IsServiceInstalled(Settings.Default.JCOMMServiceName) && _fileOperation.FileExists(jcommExePath))
@@ -147,12 +147,12 @@ namespace Update
 
                     catch (Exception ex)
                     {
-                        _log.Write("Error moving packages from " + exceptionData + ": " + ex.Message);
+                        _log.Write("Error moving packages from " + failedPackageDir + ": " + ex.Message);
                         ret = false;
                         for (int i = 0; i < _mw.ServerRepoList.Length; i++)
                         {
-                            var filename = System.IO.Path.GetFileName(exceptionData);
-                            if (_mw.ServerRepoList[i].StartsWith(filename + ".jz|"))
+                            var packageName = System.IO.Path.GetFileName(failedPackageDir);
+                            if (_mw.ServerRepoList[i].StartsWith(packageName + ".jz|"))
                             {
                                 _mw.ServerRepoList[i] = "";
                             }
@@ -201,9 +201,9 @@ namespace Update
                     _webServerConfigurator.DeleteUrlAcl(_mw.SrvData, () => MovePrBar());
 
                     var ver = (_mw.ServerRepoList.FirstOrDefault(line => line.StartsWith("JCOMM Version:")) ?? "JCOMM Version:").Trim().Substring("JCOMM Version:".Length);
-                    UpdateUninstall upd = new UpdateUninstall("Fennotra Communication Services", _mw.AppDir);
-                    upd.DeleteAllUninstalls();
-                    upd.UpdateVersion(ver);
+                    UpdateUninstall updateUninstall = new UpdateUninstall("Fennotra Communication Services", _mw.AppDir);
+                    updateUninstall.DeleteAllUninstalls();
+                    updateUninstall.UpdateVersion(ver);
                 }
 
                 _log.Write(string.Join(Environment.NewLine, _mw.ServerRepoList));
@@ -226,10 +226,10 @@ namespace Update
         private void DeleteProcess(string exeName)
         {
             _log.Write("Deleting all " + exeName + " processes");
-            var kernelProcess = Process.GetProcesses().Where(pr => pr.ProcessName == exeName);
-            if (kernelProcess != null && exeName.Any())
+            var processes = Process.GetProcesses().Where(pr => pr.ProcessName == exeName);
+            if (processes != null && exeName.Any())
             {
-                foreach (var process in kernelProcess)
+                foreach (var process in processes)
                 {
                     _log.Write(string.Format("DeleteProcess: {0}", exeName));
                     process.Kill();

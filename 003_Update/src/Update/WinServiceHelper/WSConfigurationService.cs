@@ -105,7 +105,7 @@ namespace Update.WinServiceHelper
         /// </summary>
         private static bool ChangeServiceAccountInfo_Win32(string serviceName, string username, string password)
         {
-            IntPtr sc_hndl = IntPtr.Zero, svc_hndl = IntPtr.Zero;
+            IntPtr scManagerHandle = IntPtr.Zero, serviceHandle = IntPtr.Zero;
             try
             {
        
@@ -113,14 +113,14 @@ namespace Update.WinServiceHelper
 
                 // A null machine and database name open the default service database on the local
                 // machine.
-                sc_hndl = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
-                if (sc_hndl == IntPtr.Zero)
+                scManagerHandle = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
+                if (scManagerHandle == IntPtr.Zero)
                 {
                     throw new ExternalException("Open Service Manager Error");
                 }
 
-                svc_hndl = OpenService(sc_hndl, serviceName, (SERVICE_QUERY_CONFIG | SERVICE_CHANGE_CONFIG));
-                if (svc_hndl == IntPtr.Zero)
+                serviceHandle = OpenService(scManagerHandle, serviceName, (SERVICE_QUERY_CONFIG | SERVICE_CHANGE_CONFIG));
+                if (serviceHandle == IntPtr.Zero)
                 {
                     throw new ExternalException("Open Service Error");
                 }
@@ -128,7 +128,7 @@ namespace Update.WinServiceHelper
 
                 // Null strings and SERVICE_NO_CHANGE keep every setting except the account name
                 // and password.
-                var ret = ChangeServiceConfig(svc_hndl,
+                var ret = ChangeServiceConfig(serviceHandle,
                     SERVICE_NO_CHANGE, 
                     SERVICE_NO_CHANGE,
                     SERVICE_NO_CHANGE, null, null, 
@@ -152,8 +152,8 @@ namespace Update.WinServiceHelper
             }
             finally
             {
-                if (svc_hndl != IntPtr.Zero) CloseServiceHandle(svc_hndl);
-                if (sc_hndl != IntPtr.Zero) CloseServiceHandle(sc_hndl);
+                if (serviceHandle != IntPtr.Zero) CloseServiceHandle(serviceHandle);
+                if (scManagerHandle != IntPtr.Zero) CloseServiceHandle(scManagerHandle);
             }
         }
 
