@@ -54,11 +54,11 @@ namespace Update
 
             var logDir = _hostingSystem.PathCombine(AppDir, "Logs");
             _hostingSystem.CreateDirectory(logDir);
-            var logFileName = _hostingSystem.PathCombine(logDir, _hostingSystem.GetDateTimeNow().Date.ToString("yyyyMMdd") + ".update.log");
+            var logFileName = _hostingSystem.PathCombine(logDir, _hostingSystem.GetDateTimeNow().Date.ToString("yyyyMMdd") + "." + VariableName.UPDATE_LOGFILE_KEY);
 
             Log = LogFactory.Create(logFileName);
 
-            _repo = new HostRepoService("FennotraRepo", Log, _hostingSystem);
+            _repo = new HostRepoService(VariableName.ENV_VARIABLE, Log, _hostingSystem);
 
             _userAccountService = new UserAccountService(Log);
 
@@ -70,7 +70,7 @@ namespace Update
             IsInit = arguments != null && arguments.Length > 1 && arguments[1] == "/init";
             IsRestarted = arguments != null && arguments.Length > 1 && arguments[1] == "/restart";
 
-            _accountInfoService = new HostAccountInfoService("FennotraRepo", SrvData.AccountCode, Log);
+            _accountInfoService = new HostAccountInfoService(VariableName.ENV_VARIABLE, SrvData.AccountCode, Log);
 
             btnNext.IsEnabled = true;
 
@@ -164,7 +164,7 @@ namespace Update
                 AutoUpdate = true;
             }
 
-            TmpDir = _hostingSystem.PathCombine(_hostingSystem.GetTempPath(), "~JCOMM~Tmp");
+            TmpDir = _hostingSystem.PathCombine(_hostingSystem.GetTempPath(), VariableName.TMP_FOLDER);
             LocalRepoList = new List<string>();
 
             if (!string.IsNullOrEmpty(AppDir))
@@ -175,7 +175,7 @@ namespace Update
                     if (File.Exists(repoFile))
                     {
                         var dir = _hostingSystem.GetDirectoryName(repoFile);
-                        File.Copy(repoFile, _hostingSystem.PathCombine(dir, "_repository_tmp.list"), true);
+                        File.Copy(repoFile, _hostingSystem.PathCombine(dir, VariableName.TMPREPOLIST), true);
 
                         var lines = File.ReadAllLines(repoFile);
                         foreach (var line in lines)
@@ -195,9 +195,9 @@ namespace Update
                 ServerRepoList = serverRepos.ToArray();
                 var downloadCandidatesRepos = ServerRepoList.Except(LocalRepoList.ToArray());
 
-                if (downloadCandidatesRepos.Any(t => t.StartsWith("Utils.jz")))
+                if (downloadCandidatesRepos.Any(t => t.StartsWith(VariableName.UTILS_SEARCH_FILTER)))
                 {
-                    _updateList = downloadCandidatesRepos.Where(t => t.StartsWith("Utils.jz") || t.StartsWith("Common.jz"));
+                    _updateList = downloadCandidatesRepos.Where(t => t.StartsWith(VariableName.UTILS_SEARCH_FILTER) || t.StartsWith(VariableName.COMMON_SEARCH_FILTER));
                 }
                 else
                 {
@@ -244,7 +244,7 @@ namespace Update
 
         private void btnClose_Click(object sender, RoutedEventArgs e)
         {
-            _configurationService.UpdateServiceDataConfigAsync(SrvData, _hostingSystem.PathCombine(programData, "Fennotra Software\\JCOMM\\JCOMMServiceData.json"), _accountInfoService).Wait();
+            _configurationService.UpdateServiceDataConfigAsync(SrvData, _hostingSystem.PathCombine(programData, VariableName.DATACFGPATH), _accountInfoService).Wait();
 
             Close();
         }
@@ -262,14 +262,14 @@ namespace Update
         private string GetInstallationDir()
         {
             string folder = null;
-            var filePath = _hostingSystem.PathCombine(programData, "Fennotra Software\\Applications.cfg");
+            var filePath = _hostingSystem.PathCombine(programData, VariableName.APPLICATIONCFGPATH);
             if (File.Exists(filePath) && File.Exists(filePath))
             {
                 string[] lines = File.ReadAllLines(filePath);
                 foreach (var line in lines)
                 {
                     var param = line.Split(new[] { '=' }, 2);
-                    if (param.Count() > 1 && param[0].Trim() == "JCOMM")
+                    if (param.Count() > 1 && param[0].Trim() == VariableName.APPLICATION)
                     {
                         folder = param[1].Trim();
                         break;
@@ -304,7 +304,7 @@ namespace Update
 
         private ServiceDataConfig GetSrvData()
         {
-            var path = _hostingSystem.PathCombine(programData, "Fennotra Software\\JCOMM\\JCOMMServiceData.json");
+            var path = _hostingSystem.PathCombine(programData, VariableName.DATACFGPATH);
             return _configurationService.GetServiceDataConfig(path);
         }
 

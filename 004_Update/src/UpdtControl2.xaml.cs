@@ -89,16 +89,16 @@ namespace Update
 
             _log.Write("***************************************\n\n\n");
             _log.Write("Update started.");
-            string winServiceFile = _hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe");
+            string winServiceFile = _hostingSystem.PathCombine(_mw.AppDir, VariableName.APP_FILE_EXE);
 
             if (updateList.Any())
             {
-                if (updateList.Any(t => t.Contains("JCOMM")))
+                if (updateList.Any(t => t.Contains(VariableName.APPLICATION)))
                 {
                     _windowServiceHelper.StopService(JComm.Setup.Shared.Properties.Settings.Default.JCOMMServiceName);
 
-                    var localVersion = _mw.LocalRepoList.FirstOrDefault(t => t.Contains("Version:"));
-                    var serverVersion = _mw.ServerRepoList.FirstOrDefault(t => t.Contains("Version:"));
+                    var localVersion = _mw.LocalRepoList.FirstOrDefault(t => t.Contains(VariableName.VERKEY));
+                    var serverVersion = _mw.ServerRepoList.FirstOrDefault(t => t.Contains(VariableName.VERKEY));
 
                     localVersion = string.IsNullOrEmpty(localVersion) ? "Unknown" : localVersion;
                     serverVersion = string.IsNullOrEmpty(serverVersion) ? "Undefined" : serverVersion;
@@ -124,7 +124,7 @@ namespace Update
                     _mw._repo.DownloadAllRepoFiles(tmpDir, VariableName.AppRepos, updateList);
 
                     _hostZipService.ExtractFiles(tmpDir, _mw.AppDir, () => MovePrBar(), () => MovePrBar());
-                    _hostingSystem.GetFiles(tmpDir, "Fennotra.CommunicationService.Service.exe", SearchOption.AllDirectories).ToList().ForEach(c => _webServerConfigurator.UpdateConfig(c, _mw.SrvData));
+                    _hostingSystem.GetFiles(tmpDir, VariableName.APP_FILE_EXE, SearchOption.AllDirectories).ToList().ForEach(c => _webServerConfigurator.UpdateConfig(c, _mw.SrvData));
 
 
                     if (_fileOperation.FileExists(winServiceFile))
@@ -154,7 +154,7 @@ namespace Update
                             {
                                 _mw.ServerRepoList[i] = "";
                             }
-                            else if (_mw.ServerRepoList[i].StartsWith("Version:"))
+                            else if (_mw.ServerRepoList[i].StartsWith(VariableName.VERKEY))
                             {
                                 _mw.ServerRepoList[i] = "Version: corrupted.";
                             }
@@ -180,7 +180,7 @@ namespace Update
 
             if (res)
             {
-                var repoListFile = _hostingSystem.PathCombine(_mw.AppDir, "_repository.list");
+                var repoListFile = _hostingSystem.PathCombine(_mw.AppDir, VariableName.REPOSITORY_LIST);
                 if (File.Exists(repoListFile))
                 {
                     File.Delete(repoListFile);
@@ -196,8 +196,8 @@ namespace Update
                     InstallWinService();
                     _webServerConfigurator.DeleteUrlAcl(_mw.SrvData, () => MovePrBar());
 
-                    string version = (_mw.ServerRepoList.FirstOrDefault(line => line.StartsWith("JCOMM Version:")) ?? "JCOMM Version:").Trim().Substring("JCOMM Version:".Length);
-                    UpdateUninstall uninstall = new UpdateUninstall("Fennotra Communication Services", _mw.AppDir);
+                    string version = (_mw.ServerRepoList.FirstOrDefault(line => line.StartsWith(VariableName.WEBSERVER_VERKEY)) ?? VariableName.WEBSERVER_VERKEY).Trim().Substring(VariableName.WEBSERVER_VERKEY.Length);
+                    UpdateUninstall uninstall = new UpdateUninstall(VariableName.DISPLAY_NAME, _mw.AppDir);
                     uninstall.DeleteAllUninstalls();
                     uninstall.UpdateVersion(version);
                 }
@@ -212,7 +212,7 @@ namespace Update
 
             if (_fileOperation.FileExists(winServiceFile))
             {
-                RunCmd(_hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe"), "start", null, () => MovePrBar());
+                RunCmd(_hostingSystem.PathCombine(_mw.AppDir, VariableName.APP_FILE_EXE), "start", null, () => MovePrBar());
             }
 
             return res;
@@ -275,7 +275,7 @@ namespace Update
 
         public void InstallWinService()
         {
-            string winServiceFile = _hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe");
+            string winServiceFile = _hostingSystem.PathCombine(_mw.AppDir, VariableName.APP_FILE_EXE);
 
             try
             {

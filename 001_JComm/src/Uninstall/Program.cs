@@ -147,7 +147,7 @@ namespace Uninstall
                                 var destOtherDir = fennotraDir;
                                 if (repo.EndsWith(_hostingSystem.PathCombine(new[] { VariableName.PACKAGE_FOLDER, "Common" })))
                                 {
-                                    destOtherDir = _hostingSystem.PathCombine(new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), string.Format("Fennotra Software Applications\\{0}", "Common") });
+                                    destOtherDir = _hostingSystem.PathCombine(new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Fennotra Software Applications\\Common" });
                                     _directoryFileAccessService.GrantDirAccess(destOtherDir, FileSystemRights.ReadAndExecute);
                                 }
 
@@ -295,7 +295,7 @@ namespace Uninstall
             else
             {
                 // JCOMM windows service UnInstall
-                UninstallWinService(_hostingSystem.PathCombine(new[] { fennotraDir, "Fennotra.CommunicationService.Service.exe" }));
+                UninstallWinService(_hostingSystem.PathCombine(new[] { fennotraDir, VariableName.APP_FILE_EXE }));
                 Thread.Sleep(1024);
 
                 if (!string.IsNullOrEmpty(fennotraDir) && _hostingSystem.DirectoryExists(fennotraDir))
@@ -352,7 +352,7 @@ namespace Uninstall
                 }
 
                 // Remove from control panel
-                var updateUninstall = new UpdateUninstall("Fennotra Communication Services", fennotraDir);
+                var updateUninstall = new UpdateUninstall(VariableName.DISPLAY_NAME, fennotraDir);
                 // This removes every uninstall entry under HKCU and HKLM whose DisplayName
                 // matches, whatever folder it points at.
                 updateUninstall.DeleteAllUninstalls();

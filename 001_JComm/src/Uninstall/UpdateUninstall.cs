@@ -70,7 +70,7 @@ namespace Uninstall
         /// </summary>
         public void UpdateVersion(string version)
         {
-            string uninstallSoft = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + _displayName;
+            string uninstallSoft = UNINSTALL_KEY + @"\" + _displayName;
             RegistryKey key = Registry.LocalMachine.OpenSubKey(uninstallSoft, true);
             try
             {
@@ -79,7 +79,7 @@ namespace Uninstall
                     key = Registry.LocalMachine.CreateSubKey(uninstallSoft);
                     key.SetValue("DisplayVersion", version, RegistryValueKind.String);
                     key.SetValue("DisplayIcon", _appDir + "\\" + VariableName.APP_FILE_EXE, RegistryValueKind.String);
-                    key.SetValue("DisplayName", _displayName, RegistryValueKind.String);
+                    key.SetValue(DISPLAY_NAME, _displayName, RegistryValueKind.String);
 
                     key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"), RegistryValueKind.String);
                     key.SetValue("InstallLocation", _appDir, RegistryValueKind.String);

@@ -98,14 +98,14 @@ namespace Setup
                 // application data folder. Each line is split at the first '=' only, so a value
                 // such as C:\A=B stays whole. The first line whose trimmed key matches wins.
                 var programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                var appcfg = this._hostingSystem.PathCombine(programData, @"Fennotra Software\Applications.cfg");
+                var appcfg = this._hostingSystem.PathCombine(programData, VariableName.APPLICATIONCFGPATH);
                 if (this._fileOperation.FileExists(appcfg))
                 {
                     var alllines = this._fileOperation.ReadAllLines(appcfg);
                     foreach (var line in alllines)
                     {
                         var keyvalue = line.Split(new char[] { '=' }, 2);
-                        if (keyvalue.Count() > 1 && keyvalue[0].Trim() == "JCOMM")
+                        if (keyvalue.Count() > 1 && keyvalue[0].Trim() == VariableName.APPLICATION)
                         {
                             this.AppDir = keyvalue[1].Trim();
                             break;
@@ -131,7 +131,7 @@ namespace Setup
 
                 // Saved settings from an earlier run are loaded when the file exists. Otherwise
                 // the folder for them is created and SrvData keeps the defaults of a new object.
-                this.DataCfgPath = this._hostingSystem.PathCombine(programData, @"Fennotra Software\JCOMM\JCOMMServiceData.json");
+                this.DataCfgPath = this._hostingSystem.PathCombine(programData, VariableName.DATACFGPATH);
                 if (this._fileOperation.FileExists(this.DataCfgPath))
                 {
                     this.SrvData = _configurationService.GetServiceDataConfig(this.DataCfgPath);
@@ -186,8 +186,8 @@ namespace Setup
                 this.ct5Http.txtAdminEmail.Text = this.SrvData.WebServerAdminEmail;
                 // A stored port of 0 means none was saved, so the defaults 8351 for TCP and 8484
                 // for HTTPS are shown instead.
-                this.ct5Http.txtTCPPort.Text = this.SrvData.TcpPortNumber == 0 ? "8351" : this.SrvData.TcpPortNumber.ToString();
-                this.ct5Http.txtHttpsPort.Text = this.SrvData.HttpsPortNumber == 0 ? "8484" : this.SrvData.HttpsPortNumber.ToString();
+                this.ct5Http.txtTCPPort.Text = this.SrvData.TcpPortNumber == 0 ? VariableName.DEFAULT_TCP_PORT.ToString() : this.SrvData.TcpPortNumber.ToString();
+                this.ct5Http.txtHttpsPort.Text = this.SrvData.HttpsPortNumber == 0 ? VariableName.DEFAULT_HTTPS_PORT.ToString() : this.SrvData.HttpsPortNumber.ToString();
                 this.ct5Http.txtSSLCertificate.Text = this.SrvData.SslCertificate;
 
                 this.ct5Http.txtCnCertificate.Text = this.SrvData.CnCertificate;
@@ -250,10 +250,10 @@ namespace Setup
             // int.TryParse leaves 0 for a missing or non-numeric value. So --tcpport:abc and an
             // absent switch both fall back to 8351, and httpsport falls back to 8484 the same way.
             int.TryParse(args["tcpport"], out int tcpport);
-            SrvData.TcpPortNumber = tcpport == 0 ? 8351 : tcpport;
+            SrvData.TcpPortNumber = tcpport == 0 ? VariableName.DEFAULT_TCP_PORT : tcpport;
 
             int.TryParse(args["httpsport"], out int httpsport);
-            SrvData.HttpsPortNumber = httpsport == 0 ? 8484 : httpsport;
+            SrvData.HttpsPortNumber = httpsport == 0 ? VariableName.DEFAULT_HTTPS_PORT : httpsport;
 
             // A missing certificate switch falls back to a fixed default name.
             SrvData.SslCertificate = args["sslcert"] ?? "service.hostedapps.example";

@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using JComm.Setup.Shared;
 using JComm.Shared.Services;
 using JComm.Shared.Services.Interfaces;
 using JComm.Shared.Services.Log;
@@ -87,19 +88,19 @@ namespace Update
                     _mw.SrvData.DomainUserName = txtDomainUserName.Text;
                     _mw.SrvData.DomainUserPwd = txtDomainUserPwd.Password;
                     _mw.SrvData.UserAccountLock = false;
-                    ResetTestUserDomain(true, Visibility.Visible, "Successfully validated", "#FF336325");
+                    ResetTestUserDomain(true, Visibility.Visible, VariableName.WinAccountMessage.UserValid, "#FF336325");
                 }
                 else
                 {
                     btnTestDomainUser.IsEnabled = true;
-                    ResetTestUserDomain(false, Visibility.Visible, "Could not validate the account", "#FFEA3146");
+                    ResetTestUserDomain(false, Visibility.Visible, VariableName.WinAccountMessage.FailedToValidate, "#FFEA3146");
                     _log.Write("User name: " + txtDomainUserName.Text + " and password are not valid");
                 }
             }
             catch (Exception ex)
             {
                 _log.Write("Validation of User: " + txtDomainUserName.Text + " failed. Error: " + ex.Message);
-                ResetTestUserDomain(false, Visibility.Visible, "Could not validate the account", "#FFEA3146");
+                ResetTestUserDomain(false, Visibility.Visible, VariableName.WinAccountMessage.FailedToValidate, "#FFEA3146");
                 btnTestDomainUser.IsEnabled = true;
             }
             finally
@@ -168,7 +169,7 @@ namespace Update
             {
                 _log.Write("Unauthorized Access Exception: " + ex.Message);
                 result = false;
-                ResetTestUserDomain(false, Visibility.Visible, "Could not validate the account", "#FFEA3146");
+                ResetTestUserDomain(false, Visibility.Visible, VariableName.WinAccountMessage.FailedToValidate, "#FFEA3146");
             }
 
             return result;

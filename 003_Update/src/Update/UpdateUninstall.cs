@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
+using JComm.Setup.Shared;
 
 namespace Update
 {
@@ -95,7 +96,7 @@ namespace Update
                 var productKeyPath = CRegistryUninstallKey + "\\" + key;
                 using RegistryKey hProductKey = hKey.OpenSubKey(productKeyPath);
 
-                Object name = hProductKey.GetValue("DisplayName", "");
+                Object name = hProductKey.GetValue(KRegDisplayNameKey, "");
 
                 // An exact, case-sensitive match against the stored DisplayName; entries found by
                 // any other subkey name are matched too.
@@ -119,7 +120,7 @@ namespace Update
                 {
                     registryKey = Registry.LocalMachine.CreateSubKey(uninstallRegRoot);
                     registryKey.SetValue(KRegVersionKey, version, RegistryValueKind.String);
-                    registryKey.SetValue(KRegDisplayIconKey, _appDir + @"\Fennotra.CommunicationService.Service.exe", RegistryValueKind.String);
+                    registryKey.SetValue(KRegDisplayIconKey, _appDir + "\\" + VariableName.APP_FILE_EXE, RegistryValueKind.String);
                     registryKey.SetValue(KRegDisplayNameKey, _displayName, RegistryValueKind.String);
                     // The install date, publisher and paths are written only when the entry is
                     // created, so later updates keep them.

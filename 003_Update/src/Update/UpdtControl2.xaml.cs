@@ -82,15 +82,15 @@ namespace Update
             _log.Write("***************************************\n\n\n");
             _log.Write("Update started.");
             
-            var jcommExePath = _hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe");
+            var jcommExePath = _hostingSystem.PathCombine(_mw.AppDir, VariableName.APP_FILE_EXE);
             if (updateList.Any())
             {
                 _windowServiceHelper.StopService(Settings.Default.JCOMMServiceName);
 
-                if (updateList.Any(t => t.Contains("JCOMM")))
+                if (updateList.Any(t => t.Contains(VariableName.APPLICATION)))
                 {
-                    var localVersion = _mw.LocalRepoList.FirstOrDefault(t => t.Contains("Version:"));
-                    var serverVersion = _mw.ServerRepoList.FirstOrDefault(t => t.Contains("Version:"));
+                    var localVersion = _mw.LocalRepoList.FirstOrDefault(t => t.Contains(VariableName.VERKEY));
+                    var serverVersion = _mw.ServerRepoList.FirstOrDefault(t => t.Contains(VariableName.VERKEY));
                     localVersion = string.IsNullOrEmpty(localVersion) ? "Unknown" : localVersion;
                     serverVersion = string.IsNullOrEmpty(serverVersion) ? "Undefined" : serverVersion;
                     isJcomm = true;
@@ -118,7 +118,7 @@ namespace Update
 
                     _hostZipService.ExtractFiles(localTempDir, _mw.AppDir, () => MovePrBar(), () => MovePrBar());             //3, 4
 
-                    _hostingSystem.GetFiles(localTempDir, "Fennotra.CommunicationService.Service.exe", System.IO.SearchOption.AllDirectories)
+                    _hostingSystem.GetFiles(localTempDir, VariableName.APP_FILE_EXE, System.IO.SearchOption.AllDirectories)
                         .ToList()
                         .ForEach(c => _webServerConfigurator.UpdateConfig(c, _mw.SrvData));
 
@@ -156,7 +156,7 @@ namespace Update
                             {
                                 _mw.ServerRepoList[i] = "";
                             }
-                            else if (_mw.ServerRepoList[i].StartsWith("Version:"))
+                            else if (_mw.ServerRepoList[i].StartsWith(VariableName.VERKEY))
                             {
                                 _mw.ServerRepoList[i] = "Version: corrupted.";
                             }
@@ -183,7 +183,7 @@ namespace Update
 
             if (ret)
             {
-                var repoFile = _hostingSystem.PathCombine(_mw.AppDir, "_repository.list");
+                var repoFile = _hostingSystem.PathCombine(_mw.AppDir, VariableName.REPOSITORY_LIST);
                 if (File.Exists(repoFile))
                 {
                     File.Delete(repoFile);
@@ -200,8 +200,8 @@ namespace Update
 
                     _webServerConfigurator.DeleteUrlAcl(_mw.SrvData, () => MovePrBar());
 
-                    var ver = (_mw.ServerRepoList.FirstOrDefault(line => line.StartsWith("JCOMM Version:")) ?? "JCOMM Version:").Trim().Substring("JCOMM Version:".Length);
-                    UpdateUninstall updateUninstall = new UpdateUninstall("Fennotra Communication Services", _mw.AppDir);
+                    var ver = (_mw.ServerRepoList.FirstOrDefault(line => line.StartsWith(VariableName.WEBSERVER_VERKEY)) ?? VariableName.WEBSERVER_VERKEY).Trim().Substring(VariableName.WEBSERVER_VERKEY.Length);
+                    UpdateUninstall updateUninstall = new UpdateUninstall(VariableName.DISPLAY_NAME, _mw.AppDir);
                     updateUninstall.DeleteAllUninstalls();
                     updateUninstall.UpdateVersion(ver);
                 }
@@ -216,7 +216,7 @@ namespace Update
 
             if (_fileOperation.FileExists(jcommExePath))
             {
-                RunCmd(_hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe"), "start", null, () => MovePrBar());
+                RunCmd(_hostingSystem.PathCombine(_mw.AppDir, VariableName.APP_FILE_EXE), "start", null, () => MovePrBar());
             }
 
 
@@ -274,7 +274,7 @@ namespace Update
 
         public void InstallWinService()
         {
-            var jcommPath = _hostingSystem.PathCombine(_mw.AppDir, "Fennotra.CommunicationService.Service.exe");
+            var jcommPath = _hostingSystem.PathCombine(_mw.AppDir, VariableName.APP_FILE_EXE);
             try
             {
                 string install = _mw.SrvData.UseLocalSystem ? "install --autostart" : "install  -username:" + HostCmdExecuter.QuoteArgument(_mw.SrvData.DomainUserName) + " -password:" + HostCmdExecuter.QuoteArgument(_mw.SrvData.DomainUserPwd) + " --autostart";
