@@ -97,8 +97,8 @@ namespace Update
                             try
                             {
                                 lblHeader.Content = "Fennotra WebServer Update User Account";
-                                string m = "ACTION REQUIRED – Avoid Fennotra Communication Service (JComm) Interruption on the server: " + Environment.MachineName + "; Account Code: " + SrvData.AccountCode;
-                                await _accountInfoService.NotifyAdminAsync(m, new string[] { (SrvData.WebServerAdminEmail ?? "") });
+                                string emailSubject = "ACTION REQUIRED – Avoid Fennotra Communication Service (JComm) Interruption on the server: " + Environment.MachineName + "; Account Code: " + SrvData.AccountCode;
+                                await _accountInfoService.NotifyAdminAsync(emailSubject, new[] { SrvData.WebServerAdminEmail ?? "" });
                             }
                             catch (Exception ex)
                             {
@@ -263,7 +263,7 @@ namespace Update
         {
             string folder = null;
             var filePath = _hostingSystem.PathCombine(programData, VariableName.APPLICATIONCFGPATH);
-            if (File.Exists(filePath) && File.Exists(filePath))
+            if (File.Exists(filePath))
             {
                 string[] lines = File.ReadAllLines(filePath);
                 foreach (var line in lines)
@@ -292,7 +292,7 @@ namespace Update
                     if (files.Any())
                     {
                         FileOperation fileOperation = new FileOperation();
-                        files.ForEach(f => _ = fileOperation.FileDelete(f.FullName));
+                        files.ForEach(f => fileOperation.FileDelete(f.FullName));
                     }
                 }
             }

@@ -111,10 +111,9 @@ namespace Uninstall
 
                     if (!string.IsNullOrEmpty(oldFilesFolder) && _hostingSystem.DirectoryExists(oldFilesFolder))
                     {
-                        var isUpdaterExistedInTemp = false;
                         // The updater restart path is taken only when a staged file name contains
                         // "UTILS" (any case) and the third argument is not "/restart".
-                        isUpdaterExistedInTemp = _hostingSystem.GetFiles(oldFilesFolder).Where(t => t.ToUpper().Contains("UTILS")).Any() && (args.Length <= 2 || args[2] != "/restart"); //check the folder that contains files copied during updating
+                        var isUpdaterExistedInTemp = _hostingSystem.GetFiles(oldFilesFolder).Any(t => t.ToUpper().Contains("UTILS")) && (args.Length <= 2 || args[2] != "/restart"); //check the folder that contains files copied during updating
                         // The restart path waits 30 s, merges the repository list and ends the
                         // running Update.exe. Otherwise the wait is only 4096 ms.
                         if (isUpdaterExistedInTemp)

@@ -105,7 +105,7 @@ namespace Setup
                     foreach (var line in alllines)
                     {
                         var keyvalue = line.Split(new char[] { '=' }, 2);
-                        if (keyvalue.Count() > 1 && keyvalue[0].Trim() == VariableName.APPLICATION)
+                        if (keyvalue.Length > 1 && keyvalue[0].Trim() == VariableName.APPLICATION)
                         {
                             this.AppDir = keyvalue[1].Trim();
                             break;

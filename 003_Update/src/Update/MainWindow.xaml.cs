@@ -424,7 +424,7 @@ namespace Update
             // Returns null when the config file is missing or has no matching line; the log path,
             // repository list search and Uninstall.exe path all depend on this value.
             var cfgPath = _hostingSystem.PathCombine(programData, VariableName.APPLICATIONCFGPATH);
-            if (File.Exists(cfgPath) && File.Exists(cfgPath))
+            if (File.Exists(cfgPath))
             {
                 var lines = File.ReadAllLines(cfgPath);
                 foreach (var line in lines)
@@ -523,7 +523,7 @@ namespace Update
                 {
                     if (ctDomainUser is UpdateDomainUserControl udc)
                     {
-                        if (udc.IsAuthenticatedDomainUser || (udc.cbxLocalSystem.IsChecked.HasValue && udc.cbxLocalSystem.IsChecked.Value) == true)
+                        if (udc.IsAuthenticatedDomainUser || udc.cbxLocalSystem.IsChecked == true)
                         {
                             btnNext.IsEnabled = true;
                             updateDomainUserControl.btnTestDomainUser.IsEnabled = false;
@@ -602,7 +602,7 @@ namespace Update
 
             // The checkbox counts as checked only when IsChecked is true; null or false both mean
             // a domain account.
-            SrvData.UseLocalSystem = (updateDomainUserControl.cbxLocalSystem.IsChecked.HasValue && updateDomainUserControl.cbxLocalSystem.IsChecked.Value) == true;
+            SrvData.UseLocalSystem = updateDomainUserControl.cbxLocalSystem.IsChecked == true;
            
             
             SrvData.WebServerAdminEmail = updateDomainUserControl.txtAdminEmail.Text;
