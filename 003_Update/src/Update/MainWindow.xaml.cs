@@ -391,7 +391,7 @@ namespace Update
             if (_ucCounter == 2)
             {
                 updtControl1.lblText1.Content = "Welcome to the Fennotra Communication Service Update Wizard";
-                updtControl1._stb = new StringBuilder();
+                updtControl1.Messages = new StringBuilder();
                 StartUpdate();
                 b.Visibility = Visibility.Hidden;
                 updtControl2.Visibility = Visibility.Hidden;

@@ -23,12 +23,12 @@ namespace Update
         /// <summary>
         /// Public and never cleared here, so repeated calls append to the text of earlier ones.
         /// </summary>
-        public StringBuilder _stb;
+        public StringBuilder Messages;
 
         public UpdtControl1()
         {
             InitializeComponent();
-            _stb = new StringBuilder();
+            Messages = new StringBuilder();
 
         }
 
@@ -46,7 +46,7 @@ namespace Update
             IEnumerable<string> srvSQLLines = null;
             updateSQLList = new List<string>();
             if (_mw.ServerRepoList == null)
-                _stb.AppendLine("Remote server is not available.");
+                Messages.AppendLine("Remote server is not available.");
             else
             {
                 // A lazy query, re-evaluated on each enumeration against the current lists; e.g.
@@ -65,20 +65,20 @@ namespace Update
 
                     if (verLocal.Any())
                     {
-                        _stb.AppendLine("Current versions:");
+                        Messages.AppendLine("Current versions:");
                         foreach (var info in verLocal)
                         {
-                            _stb.AppendLine(info);
+                            Messages.AppendLine(info);
                         }
                     }
 
                     if (verSrv.Any())
                     {
-                        _stb.AppendLine();
-                        _stb.AppendLine("Server versions:");
+                        Messages.AppendLine();
+                        Messages.AppendLine("Server versions:");
                         foreach (var info in verSrv)
                         {
-                            _stb.AppendLine(info);
+                            Messages.AppendLine(info);
                         }
                     }
                 }
@@ -90,20 +90,20 @@ namespace Update
                     var curVerLines = _mw.LocalRepoList.Where(t => t.ToUpper().Contains("VERSION"));
                     if (curVerLines.Any())
                     {
-                        _stb.AppendLine("Current versions:");
+                        Messages.AppendLine("Current versions:");
                         foreach (var info in curVerLines)
                         {
-                            _stb.AppendLine(info);
+                            Messages.AppendLine(info);
                         }
                     }
-                    _stb.AppendLine();
-                    _stb.AppendLine("No Server Updates.");
+                    Messages.AppendLine();
+                    Messages.AppendLine("No Server Updates.");
                 }
             }
 
             // Replaces the label with the whole accumulated builder text, including output from
             // earlier calls.
-            lblText2.Content = _stb.ToString();
+            lblText2.Content = Messages.ToString();
 
             return srvSQLLines;
         }

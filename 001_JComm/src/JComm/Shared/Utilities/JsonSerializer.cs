@@ -10,16 +10,12 @@ namespace JComm.Shared.Utilities
     {
         public T Deserialize<T>(string jsonstring) where T : class
         {
-            var serializer1 = new JavaScriptSerializer();
-            var obj1 = serializer1.Deserialize<T>(jsonstring);
-            return obj1;
+            return new JavaScriptSerializer().Deserialize<T>(jsonstring);
         }
 
         public string Serialize<T>(T input) where T : class
         {
-            var serializer = new JavaScriptSerializer();
-            var json = serializer.Serialize(input);
-            return json;
+            return new JavaScriptSerializer().Serialize(input);
         }
     }
 
